@@ -1,0 +1,832 @@
+namespace TiffServer.Pages
+{
+	using System;
+	using System.Collections;
+	using System.ComponentModel;
+	using System.Data;
+	using System.Drawing;
+	using System.Web;
+	using System.Web.SessionState;
+	using System.Web.UI;
+	using System.Web.UI.WebControls;
+	using System.Web.UI.HtmlControls;
+	using System.Diagnostics;
+	using System.Xml;
+	using System.Web.Security;
+	using System.IO;
+	using System.Text;
+	using System.Drawing.Imaging;
+	using System.Runtime.InteropServices;
+	using System.Drawing.Drawing2D;
+	using MelmeMex;
+	using System.Data.SqlClient;
+
+	public class TiffPdfPage  : System.Web.UI.Page 
+	{
+		private ValteVel.ValteVel tiffServer;
+
+		private void Page_Load(object sender, EventArgs e)
+		{
+			tiffServer = new ValteVel.ValteVel();
+		}
+        public void createPDFFromVDoc(string an)
+        {
+            ArrayList docFiles = new ArrayList();
+            int docCount = 0;
+            string doc;
+            FileStream stream;
+            XmlTextReader xmlreader = null;
+            string fileName = Request["FN"];
+            string docType = "file";
+            string vDocString = "";
+
+            if (Session["AT_VDOC"] != null)
+            {
+                vDocString = Session["AT_VDOC"].ToString();
+            }
+
+            if (Request["VD"] == "session")
+            {
+                xmlreader = new XmlTextReader(vDocString, XmlNodeType.Element, null);
+            }
+            else
+            {
+                stream = new FileStream(fileName, FileMode.Open);
+                xmlreader = new XmlTextReader(stream);
+            }
+            xmlreader.XmlResolver = null;
+            int i = 0;
+            try
+            {
+
+                while (xmlreader.Read())
+                {
+                    if (xmlreader.NodeType == XmlNodeType.Element)
+                    {
+                        if (xmlreader.Name.Equals("ts_vdoc_type"))
+                        {
+                            docType = xmlreader.ReadString();
+                        }
+                        else if (xmlreader.Name.Equals("ts_vdoc_url"))
+                        {
+                            docFiles.Insert(docCount, Server.MapPath(xmlreader.ReadString()));
+                            docCount++;
+                        }
+
+                        if (xmlreader.Name.Equals("ts_vdoc_path"))
+                        {
+                            docFiles.Insert(docCount, xmlreader.ReadString());
+                            docCount++;
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            { }
+            finally
+            {
+                if (xmlreader != null)
+                    xmlreader.Close();
+
+            }
+
+            if (docType == "multidoc")
+            {
+                doc = docFiles[i].ToString();
+
+                return;
+            }
+            if (docType == "file" || docType == "directory")
+            {
+                doc = docFiles[i].ToString();
+                createPDFFromFile(doc, an, "");
+                return;
+            }
+            if (docType == "multifile")
+            {
+                doc = createTempMultiFileDoc(docFiles, docCount);
+                createPDFFromFile(doc, an, "");
+                return;
+            }
+        }
+        public string createTempMultiFileDoc(ArrayList docFiles, int docCount)
+        {
+            int i;
+            string doc;
+            string newFolder = tiffServer.tempDir;
+
+            if (Directory.Exists(newFolder))
+                Directory.Delete(newFolder, true);
+
+            if (!Directory.Exists(newFolder))
+                Directory.CreateDirectory(newFolder);
+
+            for (i=0;i<docCount;i++)
+            {
+                doc = docFiles[i].ToString();
+                File.Copy(doc, newFolder + "/" + (100000 + i) + ".tif");
+            }
+
+            return(newFolder);
+        }
+        public void doRedact(Graphics g, int Height, int Width, float x1, float y1, float x2, float y2)
+        {
+            SolidBrush Paintbrush = new SolidBrush(Color.Black);
+            float x, y, width, height;
+            Point pt;
+
+
+            Matrix mx = new Matrix();
+            pt = new Point();
+
+            x = (x1) * Width;
+            y = (1.0f - y1) * Height;
+            width = ((x2) * Width - (x1) * Width);
+            height = ((1.0f - y2) * Height - (1.0f - y1) * Height);
+
+            pt.X = Width / 2;
+            pt.Y = Height / 2;
+
+            g.FillRectangle(Paintbrush, x, y, width, height);
+        }
+        public bool checkRedact(string doc)
+        {
+            string docuri = doc;
+            if (!File.Exists(docuri))
+            {
+                return (false);
+            }
+            string jso;
+            XmlTextReader xmlreader = new XmlTextReader(docuri);
+            xmlreader.XmlResolver = null;
+
+            while (xmlreader.Read())
+            {
+                XmlNodeType nType = xmlreader.NodeType;
+                if (nType == XmlNodeType.Element)
+                {
+                    if (xmlreader.Name.ToString() == "jso")
+                    {
+                        xmlreader.Read();
+                        jso = xmlreader.Value.ToString().Substring(0, 3);
+                        if (jso == "red")
+                        {
+                            xmlreader.Close();
+                            return(true);
+                        }
+                    }
+                }
+            }
+            xmlreader.Close();
+            return(false);
+        }
+         public void renderRedact(Graphics g, int Height, int Width, int pageNumber, string doc)
+        {
+            pageNumber++;
+            string docuri=doc;
+            string pdf_params="";
+            if (!File.Exists(docuri))
+            {
+                return;
+            }
+           
+            string jso;
+            XmlTextReader xmlreader = new XmlTextReader(docuri);
+            xmlreader.XmlResolver = null;
+            string attr;
+            Boolean bFound = false;
+            while (xmlreader.Read())
+            {
+                XmlNodeType nType = xmlreader.NodeType;
+                if (nType == XmlNodeType.Element)
+                {
+                    if (xmlreader.Name.ToString() == "annot_page")
+                    {
+                        bFound = false;
+                        attr = xmlreader.GetAttribute("page");
+                        if (attr == pageNumber.ToString())
+                        {
+                            bFound = true;
+                            docuri = docuri +"\nPage "+attr;
+                        }
+                    }
+                    else
+                    {
+                        if (bFound && xmlreader.Name.ToString() == "pdf_params")
+                        {
+                            xmlreader.Read();
+                            pdf_params = xmlreader.Value.ToString();
+
+                        }
+                        if (bFound && xmlreader.Name.ToString() == "jso")
+                        {
+                            xmlreader.Read();
+                            jso = xmlreader.Value.ToString().Substring(0, 3);
+                            if (jso == "red")
+                            {
+                                docuri=docuri + "\nRedact "+pdf_params;
+                                string[] values = pdf_params.Split(' ');
+                                docuri = docuri + "\n" + values[0];
+                                docuri = docuri + "\n" + values[1];
+                                docuri = docuri + "\n" + values[2];
+                                docuri = docuri + "\n" + values[3];
+
+                                doRedact(g, Height, Width, Convert.ToSingle(values[0]), Convert.ToSingle(values[1]),
+                                                 Convert.ToSingle(values[2]), Convert.ToSingle(values[3]));
+                            }
+                        }
+                    }
+                }
+            }
+            xmlreader.Close();
+        }
+        private static ImageCodecInfo GetEncoderInfo(String mimeType)
+		{
+			int j;
+			ImageCodecInfo[] encoders;
+			encoders = ImageCodecInfo.GetImageEncoders();
+			for(j = 0; j < encoders.Length; ++j)
+			{
+				if(encoders[j].MimeType == mimeType)
+					return encoders[j];
+			}
+			return null;
+		}
+		protected void SetIndexedPixel(Int32 x, Int32 y, BitmapData bmd, Boolean pixel)
+		{
+			Int32 index = y * bmd.Stride + (x >> 3);
+			Byte p = Marshal.ReadByte(bmd.Scan0, index);
+
+			Byte mask = (Byte)(0x80 >> (x & 0x7));
+			if (pixel)
+				p |= mask;
+			else
+				p &= (Byte)(mask ^ 0xff);
+
+			Marshal.WriteByte(bmd.Scan0, index, p);
+		}
+ 		public void reduceTo1Bit(Bitmap s, Bitmap d)
+		{
+			BitmapData sd = s.LockBits(new Rectangle(0, 0, s.Width, s.Height), ImageLockMode.ReadOnly, s.PixelFormat);
+
+
+			BitmapData bmd = d.LockBits(new Rectangle(0, 0, d.Width, d.Height), ImageLockMode.ReadWrite, PixelFormat.Format1bppIndexed);
+
+			int i;
+			int j;
+			Color col;
+			
+			for (j=0;j<s.Height;j++) 
+			{
+				for (i=0;i<s.Width;i++)
+				{
+					int index = (j * sd.Stride) + (i*4);
+
+					col=Color.FromArgb(
+						Marshal.ReadByte(sd.Scan0, index+2),
+						Marshal.ReadByte(sd.Scan0, index+1),
+						Marshal.ReadByte(sd.Scan0, index+0));
+
+					if (col.GetBrightness()>0.5) 
+					{
+						SetIndexedPixel(i, j, bmd, true);
+					}
+				}
+			}
+			d.UnlockBits(bmd);
+			s.UnlockBits(sd);
+
+		}
+		public string redactTIFFFile(string doc, string an)
+		{
+			if (!Directory.Exists(tiffServer.tempDir))
+				Directory.CreateDirectory(tiffServer.tempDir);
+
+			string output=tiffServer.tempDir+"/redacttemp.tif";
+
+			FileStream inFileStream;
+			FileStream outFileStream;
+
+			int FrameCount, i;
+			inFileStream = new FileStream(doc,  System.IO.FileMode.Open,
+				System.IO.FileAccess.Read);
+			outFileStream = new FileStream(output, FileMode.Create,
+				FileAccess.ReadWrite);
+			System.Drawing.Image img = null;
+
+			img= System.Drawing.Image.FromStream(inFileStream);
+			FrameDimension frame=new FrameDimension(img.FrameDimensionsList[0]);
+
+			if (Request["PSX"]!=null && Request["PSX"].ToString() !="")
+			{
+				FrameCount=1;
+				img.SelectActiveFrame(frame, int.Parse(Request["PS"]));
+			}
+			else
+			{
+				FrameCount= img.GetFrameCount(frame);
+				img.SelectActiveFrame(frame, 0);
+			}
+			Graphics g;
+
+			ImageCodecInfo tiffinfo;
+			System.Drawing.Imaging.Encoder tiffenc;
+			EncoderParameter tiffparam0;
+			EncoderParameters saveParams;
+			EncoderParameters paramZ4 = new EncoderParameters(1);
+			paramZ4.Param[0]=new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
+
+			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
+
+			for  (i=0;codecs[i].MimeType != "image/tiff";i++);
+
+
+			Rectangle rec;
+			Bitmap bmp1;
+			rec = new Rectangle(0, 0, img.Width, 
+				img.Height);
+
+			bmp1 = new Bitmap(img.Width,
+				img.Height);
+
+			g = Graphics.FromImage(bmp1);
+
+			g.DrawImage(img, rec, 0, 0, 
+				img.Width, img.Height, GraphicsUnit.Pixel);
+
+			bmp1.SetResolution(img.HorizontalResolution,img.VerticalResolution);
+			renderRedact(g, img.Height, img.Width, 0, an);
+
+			tiffinfo = GetEncoderInfo("image/tiff");
+			tiffenc = System.Drawing.Imaging.Encoder.SaveFlag;
+			saveParams = new EncoderParameters(2);
+
+			tiffparam0 = new EncoderParameter(tiffenc, (long)EncoderValue.MultiFrame);
+			saveParams.Param[0] = tiffparam0;
+			if (img.PixelFormat==System.Drawing.Imaging.PixelFormat.Format1bppIndexed)
+			{
+				saveParams.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionCCITT4);
+			}
+			else
+			{
+				saveParams.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionLZW);
+			}
+			Bitmap bmp3 = new Bitmap(img.Width,img.Height, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
+
+			if (img.PixelFormat==System.Drawing.Imaging.PixelFormat.Format1bppIndexed)
+			{
+				reduceTo1Bit(bmp1, bmp3);
+				bmp3.SetResolution(img.HorizontalResolution,img.VerticalResolution);
+				bmp3.Save(outFileStream,tiffinfo, saveParams);
+			}
+			else
+			{
+				bmp1.SetResolution(img.HorizontalResolution,img.VerticalResolution);
+				bmp1.Save(outFileStream,tiffinfo, saveParams);
+			}
+		
+			saveParams.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
+			Bitmap ni = null;
+			Bitmap ni2 = null;
+			if (FrameCount>1)
+			{
+				for (i = 1; i < FrameCount; i++)
+				{
+					img.SelectActiveFrame(frame, i);
+					if (img.PixelFormat==System.Drawing.Imaging.PixelFormat.Format1bppIndexed)
+					{
+						rec = new Rectangle(0, 0, img.Width, 
+							img.Height);
+						bmp1 = new Bitmap(img.Width,
+							img.Height);
+						g = Graphics.FromImage(bmp1);
+						g.DrawImage(img, rec, 0, 0, 
+							img.Width, img.Height, GraphicsUnit.Pixel);
+						renderRedact(g, img.Height, img.Width, i, an);
+						ni = new Bitmap(img.Width,img.Height, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
+
+						reduceTo1Bit(bmp1, ni);
+						ni.SetResolution(img.HorizontalResolution,img.VerticalResolution);
+
+						bmp3.SaveAdd(ni, saveParams);
+					}
+					else
+					{
+						rec = new Rectangle(0, 0, img.Width, 
+							img.Height);
+						ni2 = new Bitmap(img.Width,
+							img.Height);
+						g = Graphics.FromImage(ni2);
+						g.DrawImage(img, rec, 0, 0, 
+							img.Width, img.Height, GraphicsUnit.Pixel);
+						renderRedact(g, img.Height, img.Width, i, an);
+
+						bmp1.SaveAdd(ni2, saveParams);
+					}
+				}	
+			}
+			tiffparam0 = new EncoderParameter(tiffenc, (long)EncoderValue.Flush);
+			saveParams.Param[0] = tiffparam0;
+
+			if (img.PixelFormat==System.Drawing.Imaging.PixelFormat.Format1bppIndexed)
+			{
+				bmp3.SaveAdd(saveParams);
+			}
+			else
+			{
+				bmp1.SaveAdd(saveParams);
+			}
+			img.Dispose();
+			bmp1.Dispose();
+			if (ni!=null)
+				ni.Dispose();
+			if (ni2!=null)
+				ni2.Dispose();
+			
+			inFileStream.Close();
+			outFileStream.Close();
+			return output;
+		}
+
+		public void createPDFFromNTI(string doc, string an, string rx)
+		{
+			Boolean subFolder=false;
+			string[] files=null;
+			FileStream rStream;
+
+			System.Drawing.Image img = null;
+			System.Drawing.Image ni = null;
+
+			string FileTypes="jpg,jpeg";
+			string extension=doc.Substring(doc.LastIndexOf(".")+1);
+
+			if (FileTypes.IndexOf(extension.ToLower())>=0)
+			{
+				createPDFFromFile(doc, an, rx);
+				return;
+			}
+
+			if (Directory.Exists(doc))
+			{
+				subFolder=true;
+				files= Directory.GetFiles(doc, "*.png.*");
+						
+				rStream = new FileStream(files[0], 
+					FileMode.Open, 
+					FileAccess.Read);
+				if ((string)Session["ts_net_backend"] == "CUSTOM")
+				{
+					img = System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(files[0]));
+				}
+				else
+				{
+					img = System.Drawing.Image.FromStream(rStream);
+				}
+			}
+			else
+			{
+				rStream = new FileStream(doc, 
+					FileMode.Open, 
+					FileAccess.Read);
+				if ((string)Session["ts_net_backend"] == "CUSTOM")
+				{
+					img = System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(doc));
+				}
+				else
+				{
+					img = System.Drawing.Image.FromStream(rStream);
+				}
+			}
+			rStream.Close();
+
+			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
+			int i;
+			for  (i=0;codecs[i].MimeType != "image/tiff";i++);
+
+			ImageCodecInfo info = GetEncoderInfo("image/tiff");
+
+			System.Drawing.Imaging.Encoder enc = System.Drawing.Imaging.Encoder.SaveFlag;
+			EncoderParameters ep = new EncoderParameters(2);
+
+			EncoderParameter epa0 = new EncoderParameter(enc, (long)EncoderValue.MultiFrame);
+			ep.Param[0] = epa0;
+
+			ep.Param[1]=new EncoderParameter(System.Drawing.Imaging.Encoder.Compression,(long)EncoderValue.CompressionLZW);
+
+			string TempFile=tiffServer.tempDir+"/temp.tif";
+			if (!Directory.Exists(tiffServer.tempDir))
+			{
+				Directory.CreateDirectory(tiffServer.tempDir);
+			}
+			img.Save(TempFile, info, ep);
+
+			ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
+
+
+			int j;
+			if (subFolder)
+			{
+				for (j=1;j<files.Length;j++)
+				{
+					if ((string)Session["ts_net_backend"] == "CUSTOM")
+					{
+						ni = System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(files[j]));
+					}
+					else
+					{
+						rStream = new FileStream(files[j], 
+						FileMode.Open, 
+						FileAccess.Read);
+						ni = System.Drawing.Image.FromStream(rStream);
+						rStream.Close();
+					}
+					img.SaveAdd(ni, ep);
+					ni.Dispose();
+				}
+			}
+
+		
+
+			EncoderParameter epa1 = new EncoderParameter(enc, (long)EncoderValue.Flush);
+			ep.Param[0] = epa1;
+			img.SaveAdd(ep);
+			img.Dispose();
+			rStream.Close();
+
+			if ((string)Session["ts_net_backend"] == "CUSTOM")
+			{
+				string xmlFile=tiffServer.tempDir+"/temp.xml";
+
+				FileStream mystream = null;
+				int step=0;
+				try
+				{
+					mystream =  new FileStream(xmlFile, FileMode.Create,
+						FileAccess.ReadWrite);
+					step = 1;	
+					Encoding myEncoding = Encoding.GetEncoding("windows-1252");
+					step=2;	
+					StreamWriter mystreamwriter = new StreamWriter(mystream, myEncoding);
+					step=3;	
+					mystreamwriter.Write(SolraTro.SolraTro.GetAnnotations(an));
+					step=4;	
+					mystreamwriter.Close();
+					step=5;
+					mystream.Close();
+				}
+				catch (Exception errmsg)
+				{
+					Response.Write("STEP "+step+" : AnFile="+an+"<BR>"+errmsg.Message);
+					Response.Write(errmsg.StackTrace);
+					mystream.Close();
+					Response.End();
+				}
+				createPDFFromFile(TempFile, xmlFile, rx);
+
+			}
+			else
+			{
+				createPDFFromFile(TempFile, an, rx);
+			}
+			Response.End();
+
+		}
+        public void createPDFFromFile(string doc, string an, string rx)
+        {
+            if (System.Web.HttpContext.Current.Session["ts_secure_redaction"].ToString().ToLower() == "true" )
+            {
+                if (checkRedact(an))
+                {
+                    doc = redactTIFFFile(doc, an);
+                }
+            }
+            string PDFUrl = "tiffpilot.exe?FN=" + doc + "&PD=1";
+
+            if (Request["SS"] != null && Request["SS"].ToString() != "")
+            {
+                PDFUrl = PDFUrl + "&SS=" + Request["SS"].ToString();
+            }
+            if (Request["SN"] != null && Request["SN"].ToString() != "")
+            {
+                PDFUrl = PDFUrl + "&SN=" + Request["SN"].ToString();
+            }
+            if (Request["SV"] != null && Request["SV"].ToString() != "")
+            {
+                PDFUrl = PDFUrl + "&SV=" + Request["SV"].ToString();
+            }
+            if (Request["PSX"] != null && Request["PSX"].ToString() != "")
+            {
+                PDFUrl = PDFUrl + "&PSX=" + Request["PSX"].ToString();
+            }
+            if (Request["PSY"] != null && Request["PSY"].ToString() != "")
+            {
+                PDFUrl = PDFUrl + "&PSY=" + Request["PSY"].ToString();
+            }
+            if (Request["PEX"] != null && Request["PEX"].ToString() != "")
+            {
+                PDFUrl = PDFUrl + "&PEX=" + Request["PEX"].ToString();
+            }
+            if (Request["PEY"] != null && Request["PEY"].ToString() != "")
+            {
+                PDFUrl = PDFUrl + "&PEY=" + Request["PEY"].ToString();
+            }
+            if (rx != "1")
+            {
+                if (Request["AN"] != null && Request["AN"].ToString() != "")
+                {
+                    PDFUrl = PDFUrl + "&AN=" + an;
+                }
+            }
+            if (Request["PN"] != null && Request["PN"].ToString() != "")
+            {
+                PDFUrl = PDFUrl + "&PN=" + Request["PN"].ToString();
+            }
+            if (Request["PS"] != null && Request["PS"].ToString() != "")
+            {
+                if (Request["PSX"] != null && Request["PSX"].ToString() != "")
+                {
+                    PDFUrl = PDFUrl + "&PS=" + Request["PS"].ToString();
+                }
+                else
+                {
+                    PDFUrl = PDFUrl + "&PS=" + Request["PS"].ToString();
+                }
+            }
+
+            Response.Redirect(PDFUrl);
+            Response.End();
+            return;
+        }
+
+		public void createPDFFromDB(string CString, string Query1, string  Query2)
+		{
+			string doc;
+			string an;
+
+			doc = tiffServer.tempDir+ "/temp.tif";
+			an = tiffServer.tempDir+ "/temp.xml";
+
+			SqlConnection myConnection = new SqlConnection(CString);
+			SqlCommand myCommand = new SqlCommand(Query1, myConnection);
+
+			myConnection.Open();
+
+			SqlDataReader myReader = myCommand.ExecuteReader();
+			myReader.Read();
+
+			int bufferSize = 100000;
+			byte[] outbyte = new byte[bufferSize];
+
+			System.IO.FileStream outFile;
+			System.IO.BinaryWriter outStream;
+			long retval;
+			long startIndex = 0;
+
+			if (!Directory.Exists(tiffServer.tempDir))
+			{
+				Directory.CreateDirectory(tiffServer.tempDir);
+			}
+			outFile = new System.IO.FileStream(doc, System.IO.FileMode.Create,System.IO.FileAccess.Write);
+                       
+			outStream = new System.IO.BinaryWriter(outFile);
+
+			startIndex = 0;
+
+			retval= myReader.GetBytes(0, startIndex, outbyte, 0, bufferSize);
+			while (retval == bufferSize)
+			{
+				outStream.Write(outbyte);
+				outStream.Flush();
+				startIndex += bufferSize;
+				retval = myReader.GetBytes(0, startIndex, outbyte, 0, bufferSize);
+
+			}
+			// write remainder
+			outStream.Write(outbyte, 0, (int) retval);
+			outStream.Flush();
+			outStream.Close();
+			outFile.Close();
+
+			myReader.Close();
+
+			myCommand = new SqlCommand(Query2, myConnection);
+
+			myReader = myCommand.ExecuteReader();
+			if (myReader.Read())
+			{
+				if (!myReader.IsDBNull(0))
+				{
+					StreamWriter st = new StreamWriter(an);
+					st.Write(myReader.GetString(0));
+					st.Close();
+				}
+			}
+			myReader.Close();
+
+			createPDFFromFile(doc, an, "");
+		}
+		public void createPDFFromCustomStream(string TIFFFile, string AnFile,string rx)
+		{
+			string doc;
+			string an;
+			string xmlFile;
+			
+			if (!Directory.Exists(tiffServer.tempDir))
+			{
+				Directory.CreateDirectory(tiffServer.tempDir);
+			}
+			doc = tiffServer.tempDir+ "/temp.tif";
+			an = tiffServer.tempDir+ "/temp.xml";
+			xmlFile = an;
+
+			int bufferSize = 100000;
+			byte[] outbyte = new byte[bufferSize];
+
+			if (!Directory.Exists(tiffServer.tempDir))
+			{
+				Directory.CreateDirectory(tiffServer.tempDir);
+			}
+			FileStream outFile = new System.IO.FileStream(doc, System.IO.FileMode.Create,System.IO.FileAccess.ReadWrite);
+
+			MemoryStream myStream=SolraTro.SolraTro.GetStream(TIFFFile);
+			int myStreamLength = (int)myStream.Length;
+			Byte[] buffer = new Byte[myStreamLength];
+			buffer = myStream.GetBuffer();
+
+			outFile.Write(buffer, 0, myStreamLength);
+
+			myStream.Close();
+			outFile.Close();
+
+			FileStream mystream = null;
+			int step=0;
+			try
+			{
+				mystream = new FileStream(xmlFile, FileMode.Create,
+					FileAccess.ReadWrite);
+
+				step = 1;	
+				Encoding myEncoding = Encoding.GetEncoding("windows-1252");
+				step=2;	
+				StreamWriter mystreamwriter = new StreamWriter(mystream, myEncoding);
+				step=3;	
+				mystreamwriter.Write(SolraTro.SolraTro.GetAnnotations(AnFile));
+				step=4;	
+				mystreamwriter.Close();
+				step=5;
+				mystream.Close();
+			}
+			catch (Exception errmsg)
+			{
+				Response.Write("STEP "+step+" : AnFile="+AnFile+"<BR>"+errmsg.Message);
+				Response.Write(errmsg.StackTrace);
+				mystream.Close();
+				Response.End();
+			}
+			createPDFFromFile(doc, an, rx);
+		}
+
+		private void ReadWriteStream(Stream readStream, Stream writeStream) 
+		{
+			int Length = 10000;
+			int bytes;
+			Byte[] buffer = new Byte[Length];  
+			bytes = readStream.Read(buffer, 0, Length);
+
+
+			Response.Write("BYTES "+bytes+"<BR>");
+			// read it
+			while (bytes > 0) 
+			{
+				// write it
+				writeStream.Write(buffer, 0, bytes);
+        
+				// read it
+				bytes = readStream.Read(buffer, 0, Length);
+			}
+			readStream.Close();
+			writeStream.Close();
+			Response.End();
+		}
+      
+		#region Web Form Designer generated code
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{    
+			this.Load += new EventHandler(Page_Load);
+		}
+		#endregion
+	}
+}
