@@ -48,7 +48,7 @@ namespace ValteVel
 			isLicensed=ValidateLicense();
 			short p_return = Victorversion();
 			string appFullPath=System.Reflection.Assembly.GetAssembly(this.GetType()).CodeBase.ToString();
-			appDir=appFullPath.Substring(appFullPath.IndexOf("file:///")+8);
+			appDir=appFullPath.Substring(appFullPath.IndexOf("file:///")+7);
 			appDir=appDir.Substring(0,appDir.IndexOf("/bin/"));
 			tempDir=this.appDir+"/temp/"+HttpContext.Current.Session.SessionID.ToString();
 		}
@@ -79,7 +79,7 @@ namespace ValteVel
 			string sLine;
 
 			string fileName=System.Reflection.Assembly.GetAssembly(this.GetType()).CodeBase.ToString();
-			string appDir=fileName.Substring(fileName.IndexOf("file:///")+8);
+			string appDir=fileName.Substring(fileName.IndexOf("file:///")+7);
 			appDir=appDir.Substring(0,appDir.IndexOf("/bin/"));
 
 			string sFile=appDir+"/stamps/stamps.txt";
@@ -543,6 +543,34 @@ namespace ValteVel
 		}
 
 
+		public void renderPCFromFile(string doc)
+		{
+			try
+			{
+				if(HttpContext.Current.Session["ts_net_backend"].ToString() == "CUSTOM")
+					b = Image.FromStream(SolraTro.SolraTro.GetStream(doc));
+				else
+					b = Image.FromStream(new MemoryStream(File.ReadAllBytes(doc)));
+				renderPC();
+				b.Dispose();
+			}
+			catch(Exception e)
+			{
+				HttpContext.Current.Response.ContentType="text/html";			
+				HttpContext.Current.Response.Write("afPageCount=-4;isJPEGTIFF=0;");
+				HttpContext.Current.Response.End();
+			}
+		}
+
+		public static int getCompression(string doc)				// TIFF COMPRESSION TAG, 1 WHEN NONE
+		{
+			int comp=1;
+			Image img=Image.FromStream(new MemoryStream(File.ReadAllBytes(doc)));
+			if(Array.IndexOf(img.PropertyIdList,259)>=0)
+				comp=BitConverter.ToUInt16(img.GetPropertyItem(259).Value,0);
+			img.Dispose();
+			return comp;
+		}
 		 
 		private unsafe void buffertobytearray(int buffaddr)
 		{
@@ -630,6 +658,28 @@ namespace ValteVel
 				fs.Close();		       
 			}
 
+		}
+
+		public unsafe void renderImageVic(string doc)
+		{
+			afReadStampFile(doc);
+
+			int buffaddr=0;
+			int rcode=loadtiftobuffer(doc,ref buffaddr);
+			if(rcode!=0)
+			{
+				renderMessage("1005: vic32 could not load ("+rcode+") - "+doc);
+				return;
+			}
+			int hMem=vic.vicwin.GlobalHandle((byte*)buffaddr);
+			byte[] buffer=new byte[vic.vicwin.GlobalSize(hMem)];
+			fixed(byte* pBuffer=&buffer[0])
+			{
+				vic.vicwin.RtlMoveMemory(pBuffer,buffaddr,buffer.Length);
+			}
+			b=Image.FromStream(new MemoryStream(buffer));
+			renderImage(doc);
+			b.Dispose();
 		}
 
 		public void renderImage(string doc)
@@ -826,7 +876,7 @@ namespace ValteVel
 		   bool valid=false;
 
 		   string fileName=System.Reflection.Assembly.GetAssembly(this.GetType()).CodeBase.ToString();
-		   string appDir=fileName.Substring(fileName.IndexOf("file:///")+8);
+		   string appDir=fileName.Substring(fileName.IndexOf("file:///")+7);
 		   appDir=appDir.Substring(0,appDir.IndexOf("/bin/"));
 
 		   licenseCheck="TIFF Server Version "+tsVersion+" <BR>";

@@ -18,6 +18,8 @@ namespace gdi {
  
 		protected void Session_Start(Object sender, EventArgs e)
 		{
+			foreach(string key in System.Configuration.ConfigurationManager.AppSettings)
+				Session[key]=System.Configuration.ConfigurationManager.AppSettings[key];
 
 		}
 

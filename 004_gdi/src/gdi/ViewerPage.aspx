@@ -1,0 +1,10 @@
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="TiffServer.Pages.ViewerPage" %><%
+	if (Request["LC"] != null)
+		Response.Write(feValidateLicense());
+	else if (Request["LW"] != null)
+		Response.Write(feTestLogWrite());
+	else if (Request["VD"] != null)
+		loadImageUsingVDoc(false, true);
+	else
+		loadImageFromFile();
+%>

@@ -1,0 +1,87 @@
+using Xunit;
+
+// Jobs 1, 2, 3, 6 and 7: ViewerPage.aspx.
+public class ViewerTests : IClassFixture<WebRootServer>
+{
+	readonly Server server;
+	readonly string dir = Data.NewFolder();
+
+	public ViewerTests(WebRootServer server) => this.server = server;
+
+	[Fact]
+	public void PageIsSizedRotatedAndRedacted()
+	{
+		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200);
+		string url = "ViewerPage.aspx?FN=" + doc + "&PN=2&WI=400&RO=90";
+		byte[] plain = server.Get(url).Content.ReadAsByteArrayAsync().Result;
+		Assert.Equal((300, 400), Data.PngSize(plain));
+
+		File.WriteAllText(dir + "/doc_ann.xml", "<ts_annot><annot_page page='2'><annot_data><pdf_params>0.1 0.9 0.5 0.6</pdf_params>"
+			+ "<jso>redact</jso></annot_data></annot_page></ts_annot>");
+		byte[] redacted = server.Get(url).Content.ReadAsByteArrayAsync().Result;
+		Assert.NotEqual(plain, redacted);
+		Assert.NotEqual(redacted, server.Get(url + "&SN=CONFIDENTIAL&SV=ACME").Content.ReadAsByteArrayAsync().Result);
+	}
+
+	[Fact]
+	public void MissingFileAnswersErrorImage()
+	{
+		var response = server.Get("ViewerPage.aspx?FN=" + dir + "/none.tif");
+		Assert.Equal("image/gif", response.Content.Headers.ContentType.MediaType);
+		Assert.Contains("1003(281):" + dir + "/none.tif does not exist.", File.ReadAllText(server.Root + "/logs/tslog.txt"));
+	}
+
+	[Fact]
+	public void PageCountAndSizeOfFileAndFolder()
+	{
+		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200, 100);
+		Assert.Equal("afPageCount=3;isJPEGTIFF=0;", server.Text("ViewerPage.aspx?PC=Y&FN=" + doc));
+		string size = server.Text("ViewerPage.aspx?SS=-2&FN=" + doc);
+		Assert.Contains("<width>400</width> <dpi>200</dpi><page>1</page>", size);
+
+		Directory.CreateDirectory(dir + "/pages");
+		Data.Tiff(dir + "/pages/1.tif", 40, 30, 255);
+		Data.Tiff(dir + "/pages/2.tif", 40, 30, 0);
+		File.WriteAllText(dir + "/pages/notes.txt", "");
+		Assert.Equal("afPageCount=2;isJPEGTIFF=0;", server.Text("ViewerPage.aspx?PC=Y&FN=" + dir + "/pages"));
+	}
+
+	[Fact]
+	public void VirtualDocumentsFromFileAndSession()
+	{
+		Data.Tiff(dir + "/a.tif", 400, 300, 255);
+		Data.Tiff(dir + "/b.tif", 200, 300, 100);
+		string vdoc = "<ts_vdoc><ts_vdoc_type>multifile</ts_vdoc_type><ts_vdoc_path>" + dir + "/a.tif</ts_vdoc_path>"
+			+ "<ts_vdoc_path>" + dir + "/b.tif</ts_vdoc_path></ts_vdoc>";
+		File.WriteAllText(dir + "/multi.xml", vdoc);
+		Assert.Equal("afPageCount=2;isJPEGTIFF=0;", server.Text("ViewerPage.aspx?VD=1&PC=Y&FN=" + dir + "/multi.xml"));
+		byte[] page = server.Get("ViewerPage.aspx?VD=1&PN=2&HI=150&FN=" + dir + "/multi.xml").Content.ReadAsByteArrayAsync().Result;
+		Assert.Equal((100, 150), Data.PngSize(page));
+
+		File.WriteAllText(dir + "/dir.xml", "<ts_vdoc><ts_vdoc_type>directory</ts_vdoc_type><ts_vdoc_path>" + dir + "</ts_vdoc_path></ts_vdoc>");
+		Assert.Equal("afPageCount=4;isJPEGTIFF=0;", server.Text("ViewerPage.aspx?VD=1&PC=Y&FN=" + dir + "/dir.xml"));
+
+		using var session = new Server(("AT_VDOC", vdoc));
+		Assert.Equal("afPageCount=2;isJPEGTIFF=0;", session.Text("ViewerPage.aspx?VD=session&PC=Y"));
+	}
+
+	[Fact]
+	public void LicenceReportAndLogWrite()
+	{
+		string report = server.Text("ViewerPage.aspx?LC=1");
+		Assert.Contains("Installation Directory : " + Server.WebRoot + "<BR>The Key is not valid", report);
+		string log = server.Text("ViewerPage.aspx?LW=1");
+		Assert.Equal(Server.WebRoot + "/logs/tslog.txt", log);
+		Assert.EndsWith("Log Write Test\n\n", File.ReadAllText(log));
+	}
+
+	[Fact]
+	public void AllBackendRendersThroughVic()
+	{
+		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200);
+		using var all = new Server(("ts_net_backend", "ALL"));
+		var response = all.Get("ViewerPage.aspx?FN=" + doc + "&PN=2&WI=200");
+		Assert.Equal("image/png", response.Content.Headers.ContentType.MediaType);
+		Assert.Equal((200, 150), Data.PngSize(response.Content.ReadAsByteArrayAsync().Result));
+	}
+}
