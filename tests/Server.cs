@@ -72,8 +72,11 @@ public class Server : IDisposable
 	}
 }
 
-// The application on the web root itself, shared by a test class.
+// The application on the web root itself, one for all the test classes that use it.
 public class WebRootServer : Server { }
+
+[Xunit.CollectionDefinition("web root")]
+public class WebRootCollection : Xunit.ICollectionFixture<WebRootServer> { }
 
 // Test documents: TIFFs made with libtiff-tools, with resolution tags.
 public static class Data

@@ -1,7 +1,8 @@
 using Xunit;
 
 // Jobs 1, 2, 3, 6 and 7: ViewerPage.aspx.
-public class ViewerTests : IClassFixture<WebRootServer>
+[Collection("web root")]
+public class ViewerTests
 {
 	readonly Server server;
 	readonly string dir = Data.NewFolder();
