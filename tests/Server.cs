@@ -106,6 +106,13 @@ public static class Data
 		return path;
 	}
 
+	// A file as the CUSTOM store keeps it: each byte less 0x35.
+	public static string Encode(string path, byte[] content)
+	{
+		File.WriteAllBytes(path, content.Select(b => (byte)(b - 0x35)).ToArray());
+		return path;
+	}
+
 	public static void Run(string program, params string[] args)
 	{
 		var p = Process.Start(new ProcessStartInfo(program, args) { RedirectStandardError = true });

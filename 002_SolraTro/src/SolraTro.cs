@@ -182,8 +182,6 @@ namespace SolraTro {
     public MemoryStream DecryptFile(string sFileIn, 
       string sPassword) {
 
-      sFileIn += ".enc";
-
       try 
 	  {
 		MemoryStream objMemoryStream;

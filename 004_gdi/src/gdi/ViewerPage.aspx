@@ -3,6 +3,8 @@
 		Response.Write(feValidateLicense());
 	else if (Request["LW"] != null)
 		Response.Write(feTestLogWrite());
+	else if (Request["DD"] != null)
+		decryptDoc();
 	else if (Request["VD"] != null)
 		loadImageUsingVDoc(false, true);
 	else

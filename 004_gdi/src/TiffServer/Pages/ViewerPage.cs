@@ -261,7 +261,7 @@ namespace TiffServer.Pages
 			Response.Clear();
 			Response.AddHeader("Content-type", SolraTro.SolraTro.ContentType(fi.Extension));
 			System.IO.MemoryStream ms=SolraTro.SolraTro.GetStream(fileName);
-			Response.BinaryWrite(ms.GetBuffer());		
+			Response.BinaryWrite(ms.ToArray());		
 		}
 		
 		private bool isNonTIFFImage(String file)
