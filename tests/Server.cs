@@ -121,6 +121,14 @@ public static class Data
 			throw new Exception(program + ": " + p.StandardError.ReadToEnd());
 	}
 
+	// The number of pages of a PDF.
+	public static int PdfPages(HttpResponseMessage response)
+	{
+		Xunit.Assert.Equal("application/pdf", response.Content.Headers.ContentType.MediaType);
+		string pdf = System.Text.Encoding.Latin1.GetString(response.Content.ReadAsByteArrayAsync().Result);
+		return System.Text.RegularExpressions.Regex.Matches(pdf, "/Type ?/Page[^s]").Count;
+	}
+
 	// Width and height of a PNG, from its IHDR chunk.
 	public static (int width, int height) PngSize(byte[] png) =>
 		(System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)),

@@ -1,0 +1,12 @@
+<%@ Page Language="C#" AutoEventWireup="false" Inherits="TiffServer.Pages.TiffPdfPage" %><%
+	string doc = Request["FN"];
+	string ext = System.IO.Path.GetExtension(doc ?? "").ToLower();
+	if (Request["VD"] != null)
+		createPDFFromVDoc(Request["AN"]);
+	else if (ext == ".png" || ext == ".jpg" || ext == ".jpeg" || System.IO.Directory.Exists(doc))
+		createPDFFromNTI(doc, Request["AN"], "");
+	else if ((string)Session["ts_net_backend"] == "CUSTOM")
+		createPDFFromCustomStream(doc, Request["AN"], "");
+	else
+		createPDFFromFile(doc, Request["AN"], "");
+%>

@@ -1,0 +1,42 @@
+using Xunit;
+
+// Jobs 15, 16, 17 and 19: TiffPdfPage.aspx, ending at tiffpilot.exe.
+[Collection("web root")]
+public class PdfTests
+{
+	readonly Server server;
+	readonly string dir = Data.NewFolder();
+
+	public PdfTests(WebRootServer server) => this.server = server;
+
+	[Fact]
+	public void PdfFromTiffHasItsPages()
+	{
+		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200, 100);
+		Assert.Equal(3, Data.PdfPages(server.Get("TiffPdfPage.aspx?FN=" + doc)));
+	}
+
+	[Fact]
+	public void PdfFromMultifileVirtualDocument()
+	{
+		Data.Tiff(dir + "/a.tif", 400, 300, 255, 200);
+		Data.Tiff(dir + "/b.tif", 200, 300, 100);
+		File.WriteAllText(dir + "/multi.xml", "<ts_vdoc><ts_vdoc_type>multifile</ts_vdoc_type><ts_vdoc_path>" + dir
+			+ "/a.tif</ts_vdoc_path><ts_vdoc_path>" + dir + "/b.tif</ts_vdoc_path></ts_vdoc>");
+		Assert.Equal(3, Data.PdfPages(server.Get("TiffPdfPage.aspx?VD=1&FN=" + dir + "/multi.xml")));
+	}
+
+	[Fact]
+	public void PdfFromJpeg()
+	{
+		Assert.Equal(1, Data.PdfPages(server.Get("TiffPdfPage.aspx?FN=" + Path.Combine(Server.Repo, "tests/page.jpg"))));
+	}
+
+	[Fact]
+	public void PdfFromCustomStore()
+	{
+		string doc = Data.Encode(dir + "/doc.tif", File.ReadAllBytes(Data.Tiff(dir + "/plain.tif", 400, 300, 255, 200)));
+		using var custom = new Server(("ts_net_backend", "CUSTOM"));
+		Assert.Equal(2, Data.PdfPages(custom.Get("TiffPdfPage.aspx?FN=" + doc)));
+	}
+}
