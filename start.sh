@@ -5,7 +5,7 @@ set -u
 port=${1:?usage: start.sh PORT [WEBROOT]}
 root=$(cd "${2:-$(dirname "$0")/004_gdi/src/gdi}" && pwd)
 run=$(mktemp -d)
-mkdir -p "$root/logs" "$root/temp" "$root/c:/temp"
+mkdir -p "$root/logs" "$root/temp" "$root/c:/temp" "$root/App_Data"
 cat > "$run/nginx.conf" <<CONF
 user root;
 pid $run/nginx.pid;
@@ -28,12 +28,15 @@ http {
   }
 }
 CONF
+sqlport=$(grep -o '127\.0\.0\.1,[0-9]*' "$root/web.config" | cut -d, -f2)
+dotnet "$(dirname "$0")/stubs/sqlserver/bin/sqlserver.dll" "$sqlport" "$root/App_Data/tsdb.sqlite" "$root/schema.sql" &
+sql=$!
 cd "$root"
 MONO_IOMAP=all LD_LIBRARY_PATH="$root/bin" fastcgi-mono-server4 /applications=/:"$root" /socket=unix /filename="$run/fcgi.sock" &
 fcgi=$!
 nginx -c "$run/nginx.conf" -g 'daemon off;' 2>>"$run/error.log" &
 web=$!
-trap 'kill $fcgi $web 2>/dev/null; wait; rm -rf "$run"' EXIT
+trap 'kill $fcgi $web $sql 2>/dev/null; wait; rm -rf "$run"' EXIT
 trap 'exit 0' INT TERM
 echo "listening on http://127.0.0.1:$port/"
 wait

@@ -3,7 +3,7 @@ using Xunit;
 // Jobs 1, 2, 5, 9 and 10 with ts_net_backend CUSTOM: documents and annotations kept by SolraTro.
 public class CustomStoreTests : IDisposable
 {
-	readonly Server server = new Server(("ts_net_backend", "CUSTOM"));
+	readonly Server server = new Server(("ts_net_backend", "CUSTOM"), ("ts_secure_redaction", "true"));
 	readonly string dir = Data.NewFolder();
 
 	public void Dispose() => server.Dispose();

@@ -21,14 +21,11 @@ public class Server : IDisposable
 			Copy(WebRoot, Root);
 			string config = File.ReadAllText(Path.Combine(Root, "web.config"));
 			foreach (var (key, value) in settings)
-				config = System.Text.RegularExpressions.Regex.Replace(config, "key=\"" + key + "\" value=\"[^\"]*\"",
-					"key=\"" + key + "\" value=\"" + System.Security.SecurityElement.Escape(value) + "\"");
+				config = System.Text.RegularExpressions.Regex.Replace(config, "((key|name)=\"" + key + "\" (value|connectionString)=\")[^\"]*",
+					"${1}" + System.Security.SecurityElement.Escape(value));
 			File.WriteAllText(Path.Combine(Root, "web.config"), config);
 		}
-		var listener = new TcpListener(IPAddress.Loopback, 0);
-		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-		listener.Stop();
+		int port = FreePort();
 		process = Process.Start(new ProcessStartInfo("bash", new[] { Path.Combine(Repo, "start.sh"), port.ToString(), Root })
 			{ RedirectStandardOutput = true });
 		Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true, UseCookies = true })
@@ -40,6 +37,15 @@ public class Server : IDisposable
 			Thread.Sleep(200);
 		}
 		throw new Exception("the application did not start");
+	}
+
+	public static int FreePort()
+	{
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
 	}
 
 	public HttpResponseMessage Get(string url) => Http.GetAsync(url).Result;

@@ -10,18 +10,25 @@ public class ViewerTests
 	public ViewerTests(WebRootServer server) => this.server = server;
 
 	[Fact]
-	public void PageIsSizedRotatedAndRedacted()
+	public void PageIsSizedRotatedAndStamped()
 	{
 		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200);
 		string url = "ViewerPage.aspx?FN=" + doc + "&PN=2&WI=400&RO=90";
 		byte[] plain = server.Get(url).Content.ReadAsByteArrayAsync().Result;
 		Assert.Equal((300, 400), Data.PngSize(plain));
+		Assert.NotEqual(plain, server.Get(url + "&SN=CONFIDENTIAL&SV=ACME").Content.ReadAsByteArrayAsync().Result);
+	}
 
+	[Fact]
+	public void SecureRedactionIsDrawn()
+	{
+		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200);
+		using var secure = new Server(("ts_secure_redaction", "true"));
+		string url = "ViewerPage.aspx?FN=" + doc + "&PN=2&WI=400";
+		byte[] plain = secure.Get(url).Content.ReadAsByteArrayAsync().Result;
 		File.WriteAllText(dir + "/doc_ann.xml", "<ts_annot><annot_page page='2'><annot_data><pdf_params>0.1 0.9 0.5 0.6</pdf_params>"
 			+ "<jso>redact</jso></annot_data></annot_page></ts_annot>");
-		byte[] redacted = server.Get(url).Content.ReadAsByteArrayAsync().Result;
-		Assert.NotEqual(plain, redacted);
-		Assert.NotEqual(redacted, server.Get(url + "&SN=CONFIDENTIAL&SV=ACME").Content.ReadAsByteArrayAsync().Result);
+		Assert.NotEqual(plain, secure.Get(url).Content.ReadAsByteArrayAsync().Result);
 	}
 
 	[Fact]

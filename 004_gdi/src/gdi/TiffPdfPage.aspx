@@ -1,7 +1,10 @@
 <%@ Page Language="C#" AutoEventWireup="false" Inherits="TiffServer.Pages.TiffPdfPage" %><%
 	string doc = Request["FN"];
 	string ext = System.IO.Path.GetExtension(doc ?? "").ToLower();
-	if (Request["VD"] != null)
+	if (Request["DB"] != null)
+		createPDFFromDB(System.Configuration.ConfigurationManager.ConnectionStrings["tsdb"].ConnectionString,
+			"SELECT image FROM ts_docs WHERE id=" + int.Parse(Request["DB"]), "SELECT annotations FROM ts_docs WHERE id=" + int.Parse(Request["DB"]));
+	else if (Request["VD"] != null)
 		createPDFFromVDoc(Request["AN"]);
 	else if (ext == ".png" || ext == ".jpg" || ext == ".jpeg" || System.IO.Directory.Exists(doc))
 		createPDFFromNTI(doc, Request["AN"], "");

@@ -1,6 +1,16 @@
 <%@ Page Language="C#" AutoEventWireup="false" ValidateRequest="false" Inherits="gdi.tsspan" %><%
 	if (!String.IsNullOrEmpty(Request["red_tiff"]))
 		burnRedaction(Request["red_tiff"], Request["red_ann"], Request["red_arch"] ?? "");
+	else if (Request["DB"] != null)
+	{
+		string db = System.Configuration.ConfigurationManager.ConnectionStrings["tsdb"].ConnectionString;
+		string where = "WHERE id=" + int.Parse(Request["FN"]);
+		if (Request.Form["an_save"] != null)
+			saveAnnotationsToDB(db, "SELECT id FROM ts_docs " + where, "INSERT INTO ts_docs (id) VALUES (" + int.Parse(Request["FN"]) + ")",
+				"UPDATE ts_docs SET annotations", where);
+		else
+			loadAnnotationsFromDB(db, "SELECT annotations FROM ts_docs " + where);
+	}
 	else if (Request.Form["an_save"] != null)
 		saveAnnotationsToFile();
 	else
