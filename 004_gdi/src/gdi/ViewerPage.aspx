@@ -9,7 +9,7 @@
 	else if (Request["DD"] != null)
 		decryptDoc();
 	else if (Request["VD"] != null)
-		loadImageUsingVDoc(false, true);
+		loadImageUsingVDoc(false, (string)Session["ts_net_backend"] != "CUSTOM");
 	else
 		loadImageFromFile();
 %>
