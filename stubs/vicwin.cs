@@ -22,15 +22,14 @@ namespace vic
 			start.UseShellExecute = false;
 			Process tiffcp = Process.Start(start);
 			tiffcp.WaitForExit();
-			if (tiffcp.ExitCode != 0)
-				return tiffcp.ExitCode;
-			lock (buffers)
-			{
-				buffaddr = ++lastHandle;
-				buffers[buffaddr] = File.ReadAllBytes(output);
-			}
+			if (tiffcp.ExitCode == 0)
+				lock (buffers)
+				{
+					buffaddr = ++lastHandle;
+					buffers[buffaddr] = File.ReadAllBytes(output);
+				}
 			File.Delete(output);
-			return 0;
+			return tiffcp.ExitCode;
 		}
 
 		public static unsafe int GlobalHandle(byte* buffaddr)

@@ -2,8 +2,11 @@
 	string doc = Request["FN"];
 	string ext = System.IO.Path.GetExtension(doc ?? "").ToLower();
 	if (Request["DB"] != null)
+	{
+		string where = " FROM ts_docs WHERE id=" + int.Parse(Request["DB"]);
 		createPDFFromDB(System.Configuration.ConfigurationManager.ConnectionStrings["tsdb"].ConnectionString,
-			"SELECT image FROM ts_docs WHERE id=" + int.Parse(Request["DB"]), "SELECT annotations FROM ts_docs WHERE id=" + int.Parse(Request["DB"]));
+			"SELECT image" + where, "SELECT annotations" + where);
+	}
 	else if (Request["VD"] != null)
 		createPDFFromVDoc(Request["AN"]);
 	else if (ext == ".png" || ext == ".jpg" || ext == ".jpeg" || System.IO.Directory.Exists(doc))

@@ -4,9 +4,10 @@
 	else if (Request["DB"] != null)
 	{
 		string db = System.Configuration.ConfigurationManager.ConnectionStrings["tsdb"].ConnectionString;
-		string where = "WHERE id=" + int.Parse(Request["FN"]);
+		int id = int.Parse(Request["FN"]);
+		string where = "WHERE id=" + id;
 		if (Request.Form["an_save"] != null)
-			saveAnnotationsToDB(db, "SELECT id FROM ts_docs " + where, "INSERT INTO ts_docs (id) VALUES (" + int.Parse(Request["FN"]) + ")",
+			saveAnnotationsToDB(db, "SELECT id FROM ts_docs " + where, "INSERT INTO ts_docs (id) VALUES (" + id + ")",
 				"UPDATE ts_docs SET annotations", where);
 		else
 			loadAnnotationsFromDB(db, "SELECT annotations FROM ts_docs " + where);
