@@ -4,6 +4,8 @@
 // own handles, since the callers keep them in an int.
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 
 namespace vic
@@ -13,23 +15,41 @@ namespace vic
 		private static readonly Dictionary<int, byte[]> buffers = new Dictionary<int, byte[]>();
 		private static int lastHandle = 0;
 
-		// Loads a document into a new buffer as an uncompressed TIFF (tiffcp re-encodes it);
-		// answers 0 and the buffer's address, or tiffcp's exit code.
+		// Loads a document into a new buffer as an uncompressed TIFF: tiffcp re-encodes a TIFF,
+		// System.Drawing rewrites a PNG or JPEG; answers 0 and the buffer's address, or tiffcp's exit code.
 		public static int loadtiftobuffer(string filename, ref int buffaddr)
 		{
 			string output = Path.GetTempFileName();
-			ProcessStartInfo start = new ProcessStartInfo("tiffcp", "-c none \"" + filename + "\" \"" + output + "\"");
-			start.UseShellExecute = false;
-			Process tiffcp = Process.Start(start);
-			tiffcp.WaitForExit();
-			if (tiffcp.ExitCode == 0)
-				lock (buffers)
+			int rcode = 0;
+			try
+			{
+				byte[] head = new byte[2];
+				using (FileStream file = File.OpenRead(filename))
+					file.Read(head, 0, 2);
+				if ((head[0] == 'I' && head[1] == 'I') || (head[0] == 'M' && head[1] == 'M'))
 				{
-					buffaddr = ++lastHandle;
-					buffers[buffaddr] = File.ReadAllBytes(output);
+					ProcessStartInfo start = new ProcessStartInfo("tiffcp", "-c none \"" + filename + "\" \"" + output + "\"");
+					start.UseShellExecute = false;
+					Process tiffcp = Process.Start(start);
+					tiffcp.WaitForExit();
+					rcode = tiffcp.ExitCode;
 				}
-			File.Delete(output);
-			return tiffcp.ExitCode;
+				else
+					using (Image source = Image.FromFile(filename))
+					using (Bitmap image = new Bitmap(source)) // libgdiplus writes no TIFF of a grey JPEG
+						image.Save(output, ImageFormat.Tiff);
+				if (rcode == 0)
+					lock (buffers)
+					{
+						buffaddr = ++lastHandle;
+						buffers[buffaddr] = File.ReadAllBytes(output);
+					}
+			}
+			finally
+			{
+				File.Delete(output);
+			}
+			return rcode;
 		}
 
 		public static unsafe int GlobalHandle(byte* buffaddr)

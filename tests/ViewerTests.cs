@@ -92,4 +92,21 @@ public class ViewerTests
 		Assert.Equal("image/png", response.Content.Headers.ContentType.MediaType);
 		Assert.Equal((200, 150), Data.PngSize(response.Content.ReadAsByteArrayAsync().Result));
 	}
+
+	[Fact]
+	public void FolderPagesInNameOrderAndPngUnderAll()
+	{
+		string folder = dir + "/png";
+		Directory.CreateDirectory(folder);
+		string tall = Data.Tiff(dir + "/tall.tif", 400, 300, 255), wide = Data.Tiff(dir + "/wide.tif", 400, 100, 255);
+		File.WriteAllBytes(folder + "/a.png", server.Get("ViewerPage.aspx?WI=400&FN=" + tall).Content.ReadAsByteArrayAsync().Result);
+		byte[] widePng = server.Get("ViewerPage.aspx?WI=400&FN=" + wide).Content.ReadAsByteArrayAsync().Result;
+		// pages made after a.png until the file system no longer lists a.png first
+		for (int i = 0; new DirectoryInfo(folder).GetFiles()[0].Name == "a.png"; i++)
+			File.WriteAllBytes(folder + "/b" + i + ".png", widePng);
+		using var all = new Server(("ts_net_backend", "ALL"));
+		var response = all.Get("ViewerPage.aspx?FN=" + folder + "&PN=1&WI=200");
+		Assert.Equal("image/png", response.Content.Headers.ContentType.MediaType);
+		Assert.Equal((200, 150), Data.PngSize(response.Content.ReadAsByteArrayAsync().Result));
+	}
 }

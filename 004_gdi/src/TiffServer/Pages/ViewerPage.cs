@@ -133,6 +133,7 @@ namespace TiffServer.Pages
 			{
 				DirectoryInfo di=new DirectoryInfo(aFileNames[FileNumber].ToString());
 				FileInfo[] fileNames=di.GetFiles();
+				Array.Sort(fileNames,delegate(FileInfo x,FileInfo y){return String.CompareOrdinal(x.Name,y.Name);});
 				try
 				{
 					pageNumber=int.Parse(Request["PN"])-1;
@@ -310,6 +311,7 @@ namespace TiffServer.Pages
 			{
 				DirectoryInfo di=new DirectoryInfo(imgFileName);
 				FileInfo[] fileNames=di.GetFiles();
+				Array.Sort(fileNames,delegate(FileInfo x,FileInfo y){return String.CompareOrdinal(x.Name,y.Name);});
 				FileInfo[] fileNames1=di.GetFiles("*.xml");
 				FileInfo[] fileNames2=di.GetFiles("*.txt");
 				try
