@@ -13,7 +13,7 @@ public class CustomStoreTests : IDisposable
 	{
 		string doc = Data.Encode(dir + "/doc.tif", File.ReadAllBytes(Data.Tiff(dir + "/plain.tif", 400, 300, 255, 200)));
 		Assert.Equal("afPageCount=2;isJPEGTIFF=0;", server.Text("ViewerPage.aspx?PC=Y&FN=" + doc));
-		byte[] page = server.Get("ViewerPage.aspx?PN=2&WI=100&FN=" + doc).Content.ReadAsByteArrayAsync().Result;
+		byte[] page = server.Bytes("ViewerPage.aspx?PN=2&WI=100&FN=" + doc);
 		Assert.Equal((100, 75), Data.PngSize(page));
 
 		string annots = "<ts_annot><annot_page page='2'><annot_data><pdf_params>0.1 0.9 0.5 0.6</pdf_params>"
@@ -21,7 +21,7 @@ public class CustomStoreTests : IDisposable
 		server.Post("tsspan.aspx", ("anfile", dir + "/doc_ann.xml"), ("an_save", "an_save"), ("annots", annots));
 		Assert.NotEqual(annots, File.ReadAllText(dir + "/doc_ann.xml"));
 		Assert.Equal(annots, server.Text("tsspan.aspx?an_path=" + dir + "/doc_ann.xml"));
-		Assert.NotEqual(page, server.Get("ViewerPage.aspx?PN=2&WI=100&FN=" + doc).Content.ReadAsByteArrayAsync().Result);
+		Assert.NotEqual(page, server.Bytes("ViewerPage.aspx?PN=2&WI=100&FN=" + doc));
 	}
 
 	[Fact]

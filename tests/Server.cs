@@ -52,6 +52,8 @@ public class Server : IDisposable
 
 	public string Text(string url) => Get(url).Content.ReadAsStringAsync().Result;
 
+	public byte[] Bytes(string url) => Get(url).Content.ReadAsByteArrayAsync().Result;
+
 	public HttpResponseMessage Post(string url, params (string key, string value)[] form) =>
 		Http.PostAsync(url, new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.key, f.value)))).Result;
 

@@ -41,7 +41,7 @@ public class SqlTests : IClassFixture<SqlServerApp>
 	{
 		string dir = Data.NewFolder();
 		Store(6, Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200));
-		Assert.Equal((200, 150), Data.PngSize(server.Get("ViewerPage.aspx?DB=6&PN=2&WI=200").Content.ReadAsByteArrayAsync().Result));
+		Assert.Equal((200, 150), Data.PngSize(server.Bytes("ViewerPage.aspx?DB=6&PN=2&WI=200")));
 		Assert.Equal(2, Data.PdfPages(server.Get("TiffPdfPage.aspx?DB=6")));
 	}
 }

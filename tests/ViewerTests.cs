@@ -14,9 +14,9 @@ public class ViewerTests
 	{
 		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200);
 		string url = "ViewerPage.aspx?FN=" + doc + "&PN=2&WI=400&RO=90";
-		byte[] plain = server.Get(url).Content.ReadAsByteArrayAsync().Result;
+		byte[] plain = server.Bytes(url);
 		Assert.Equal((300, 400), Data.PngSize(plain));
-		Assert.NotEqual(plain, server.Get(url + "&SN=CONFIDENTIAL&SV=ACME").Content.ReadAsByteArrayAsync().Result);
+		Assert.NotEqual(plain, server.Bytes(url + "&SN=CONFIDENTIAL&SV=ACME"));
 	}
 
 	[Fact]
@@ -25,10 +25,10 @@ public class ViewerTests
 		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200);
 		using var secure = new Server(("ts_secure_redaction", "true"));
 		string url = "ViewerPage.aspx?FN=" + doc + "&PN=2&WI=400";
-		byte[] plain = secure.Get(url).Content.ReadAsByteArrayAsync().Result;
+		byte[] plain = secure.Bytes(url);
 		File.WriteAllText(dir + "/doc_ann.xml", "<ts_annot><annot_page page='2'><annot_data><pdf_params>0.1 0.9 0.5 0.6</pdf_params>"
 			+ "<jso>redact</jso></annot_data></annot_page></ts_annot>");
-		Assert.NotEqual(plain, secure.Get(url).Content.ReadAsByteArrayAsync().Result);
+		Assert.NotEqual(plain, secure.Bytes(url));
 	}
 
 	[Fact]
@@ -63,7 +63,7 @@ public class ViewerTests
 			+ "<ts_vdoc_path>" + dir + "/b.tif</ts_vdoc_path></ts_vdoc>";
 		File.WriteAllText(dir + "/multi.xml", vdoc);
 		Assert.Equal("afPageCount=2;isJPEGTIFF=0;", server.Text("ViewerPage.aspx?VD=1&PC=Y&FN=" + dir + "/multi.xml"));
-		byte[] page = server.Get("ViewerPage.aspx?VD=1&PN=2&HI=150&FN=" + dir + "/multi.xml").Content.ReadAsByteArrayAsync().Result;
+		byte[] page = server.Bytes("ViewerPage.aspx?VD=1&PN=2&HI=150&FN=" + dir + "/multi.xml");
 		Assert.Equal((100, 150), Data.PngSize(page));
 
 		File.WriteAllText(dir + "/dir.xml", "<ts_vdoc><ts_vdoc_type>directory</ts_vdoc_type><ts_vdoc_path>" + dir + "</ts_vdoc_path></ts_vdoc>");
@@ -84,29 +84,22 @@ public class ViewerTests
 	}
 
 	[Fact]
-	public void AllBackendRendersThroughVic()
+	public void AllBackendRendersTiffAndPngFolderInNameOrder()
 	{
 		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200);
-		using var all = new Server(("ts_net_backend", "ALL"));
-		var response = all.Get("ViewerPage.aspx?FN=" + doc + "&PN=2&WI=200");
-		Assert.Equal("image/png", response.Content.Headers.ContentType.MediaType);
-		Assert.Equal((200, 150), Data.PngSize(response.Content.ReadAsByteArrayAsync().Result));
-	}
-
-	[Fact]
-	public void FolderPagesInNameOrderAndPngUnderAll()
-	{
 		string folder = dir + "/png";
 		Directory.CreateDirectory(folder);
-		string tall = Data.Tiff(dir + "/tall.tif", 400, 300, 255), wide = Data.Tiff(dir + "/wide.tif", 400, 100, 255);
-		File.WriteAllBytes(folder + "/a.png", server.Get("ViewerPage.aspx?WI=400&FN=" + tall).Content.ReadAsByteArrayAsync().Result);
-		byte[] widePng = server.Get("ViewerPage.aspx?WI=400&FN=" + wide).Content.ReadAsByteArrayAsync().Result;
+		File.WriteAllBytes(folder + "/a.png", server.Bytes("ViewerPage.aspx?WI=400&PN=2&FN=" + doc));
+		byte[] widePng = server.Bytes("ViewerPage.aspx?WI=400&FN=" + Data.Tiff(dir + "/wide.tif", 400, 100, 255));
 		// pages made after a.png until the file system no longer lists a.png first
 		for (int i = 0; new DirectoryInfo(folder).GetFiles()[0].Name == "a.png"; i++)
 			File.WriteAllBytes(folder + "/b" + i + ".png", widePng);
 		using var all = new Server(("ts_net_backend", "ALL"));
-		var response = all.Get("ViewerPage.aspx?FN=" + folder + "&PN=1&WI=200");
-		Assert.Equal("image/png", response.Content.Headers.ContentType.MediaType);
-		Assert.Equal((200, 150), Data.PngSize(response.Content.ReadAsByteArrayAsync().Result));
+		foreach (string url in new[] { "FN=" + doc + "&PN=2", "FN=" + folder + "&PN=1" })
+		{
+			var response = all.Get("ViewerPage.aspx?" + url + "&WI=200");
+			Assert.Equal("image/png", response.Content.Headers.ContentType.MediaType);
+			Assert.Equal((200, 150), Data.PngSize(response.Content.ReadAsByteArrayAsync().Result));
+		}
 	}
 }
