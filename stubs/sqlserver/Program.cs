@@ -44,9 +44,9 @@ class Session(Stream stream, string database)
 				else if (type == 0x10)
 					Login(reply);
 				else if (type == 0x01)
-					Execute(reply, Encoding.Unicode.GetString(message, AllHeaders(message), message.Length - AllHeaders(message)), new());
+					Execute(reply, Encoding.Unicode.GetString(message[AllHeaders(message)..]), new());
 				else if (type == 0x03)
-					Rpc(reply, new BinaryReader(new MemoryStream(message, AllHeaders(message), message.Length - AllHeaders(message))));
+					Rpc(reply, new BinaryReader(new MemoryStream(message[AllHeaders(message)..])));
 				else
 					continue;
 				WriteMessage(((MemoryStream)reply.BaseStream).ToArray());
