@@ -5,7 +5,7 @@ set -u
 port=${1:?usage: start.sh PORT [WEBROOT]}
 root=$(cd "${2:-$(dirname "$0")/004_gdi/src/gdi}" && pwd)
 run=$(mktemp -d)
-mkdir -p "$root/logs" "$root/temp" "$root/c:/temp" "$root/App_Data"
+mkdir -p "$root/logs" "$root/temp" "$root/c:/temp" "$root/App_Data/docs"
 cat > "$run/nginx.conf" <<CONF
 user root;
 pid $run/nginx.pid;

@@ -21,17 +21,34 @@ public class AnnotationTests
 	public void SavedAnnotationsLoadBack()
 	{
 		string saved = server.Post("tsspan.aspx", ("anfile", dir + "/doc_ann.xml"), ("an_save", "an_save"),
-			("annots", "<ts_annot><annot_page page='1'>"), ("annots1", "<jso>sticky</jso></annot_page></ts_annot>"))
+			("annots", "<ts_annot><annot_page page='1'>"), ("annots1", "<jso>line one\\nline two</jso></annot_page></ts_annot>"))
 			.Content.ReadAsStringAsync().Result;
 		Assert.EndsWith("<SCRIPT>alert('Annotations Saved');location='tsspan.aspx';</SCRIPT>", saved);
-		Assert.Equal("<ts_annot><annot_page page='1'><jso>sticky</jso></annot_page></ts_annot>",
+		Assert.Equal("<ts_annot><annot_page page='1'><jso>line one\nline two</jso></annot_page></ts_annot>",
 			server.Text("tsspan.aspx?an_path=" + dir + "/doc_ann.xml"));
+
+		string failed = server.Post("tsspan.aspx", ("anfile", dir + "/missing/O'Brien_ann.xml"), ("an_save", "an_save"),
+			("annots", "<ts_annot></ts_annot>")).Content.ReadAsStringAsync().Result;
+		Assert.EndsWith("<SCRIPT>alert('Error Opening " + dir + "/missing/O\\u0027Brien_ann.xml');location='tsspan.aspx';</SCRIPT>", failed);
 	}
 
 	[Fact]
 	public void MissingAnnotationsLoadEmpty()
 	{
 		Assert.EndsWith("<ts_annot>\n</ts_annot>", server.Text("tsspan.aspx?an_path=" + dir + "/none_ann.xml"));
+	}
+
+	[Fact]
+	public void AnnotationsAndDocumentsOutsideTheDocumentFolderAreRefused()
+	{
+		string outside = Data.NewFolder(Path.GetTempPath());
+		File.WriteAllText(outside + "/doc_ann.xml", "<ts_annot></ts_annot>");
+		Assert.Contains(outside + "/doc_ann.xml is outside the document folder", server.Text("tsspan.aspx?an_path=" + outside + "/doc_ann.xml"));
+		var saved = server.Post("tsspan.aspx", ("anfile", outside + "/new_ann.xml"), ("an_save", "an_save"), ("annots", "<ts_annot></ts_annot>"));
+		Assert.Contains(outside + "/new_ann.xml is outside the document folder", saved.Content.ReadAsStringAsync().Result);
+		Assert.False(File.Exists(outside + "/new_ann.xml"));
+		string doc = Data.Tiff(outside + "/doc.tif", 400, 300, 255);
+		Assert.Contains(doc + " is outside the document folder", server.Text("WebForm1.aspx?FN=" + doc + "&PS=1&ZSX=10&ZSY=20&ZEX=60&ZEY=70"));
 	}
 
 	[Fact]

@@ -17,7 +17,7 @@ public class CustomStoreTests : IDisposable
 		Assert.Equal((100, 75), Data.PngSize(page));
 
 		string annots = "<ts_annot><annot_page page='2'><annot_data><pdf_params>0.1 0.9 0.5 0.6</pdf_params>"
-			+ "<jso>redact</jso></annot_data></annot_page></ts_annot>";
+			+ "<jso>redact</jso></annot_data><annot_data><jso>sticky: café</jso></annot_data></annot_page></ts_annot>";
 		server.Post("tsspan.aspx", ("anfile", dir + "/doc_ann.xml"), ("an_save", "an_save"), ("annots", annots));
 		Assert.NotEqual(annots, File.ReadAllText(dir + "/doc_ann.xml"));
 		Assert.Equal(annots, server.Text("tsspan.aspx?an_path=" + dir + "/doc_ann.xml"));

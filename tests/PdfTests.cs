@@ -12,8 +12,8 @@ public class PdfTests
 	[Fact]
 	public void PdfFromTiffHasItsPages()
 	{
-		string doc = Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200, 100);
-		Assert.Equal(3, Data.PdfPages(server.Get("TiffPdfPage.aspx?FN=" + doc)));
+		string doc = Data.Tiff(dir + "/R&D report.tif", 400, 300, 255, 200, 100);
+		Assert.Equal(3, Data.PdfPages(server.Get("TiffPdfPage.aspx?FN=" + Uri.EscapeDataString(doc))));
 	}
 
 	[Fact]
@@ -29,7 +29,17 @@ public class PdfTests
 	[Fact]
 	public void PdfFromJpeg()
 	{
-		Assert.Equal(1, Data.PdfPages(server.Get("TiffPdfPage.aspx?FN=" + Path.Combine(Server.Repo, "tests/page.jpg"))));
+		File.Copy(Path.Combine(Server.Repo, "tests/page.jpg"), dir + "/page.jpg");
+		Assert.Equal(1, Data.PdfPages(server.Get("TiffPdfPage.aspx?FN=" + dir + "/page.jpg")));
+	}
+
+	[Fact]
+	public void DocumentsOutsideTheDocumentFolderAreRefused()
+	{
+		string jpeg = Path.Combine(Server.Repo, "tests/page.jpg");
+		Assert.Contains(jpeg + " is outside the document folder", server.Text("TiffPdfPage.aspx?FN=" + jpeg));
+		File.WriteAllText(dir + "/vdoc.xml", "<ts_vdoc><ts_vdoc_path>" + jpeg + "</ts_vdoc_path></ts_vdoc>");
+		Assert.Contains(jpeg + " is outside the document folder", server.Text("TiffPdfPage.aspx?VD=1&FN=" + dir + "/vdoc.xml"));
 	}
 
 	[Fact]

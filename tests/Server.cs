@@ -3,7 +3,8 @@ using System.Net;
 using System.Net.Sockets;
 
 // The application started with the README's start command on a free loopback port,
-// on the web root or on a copy of it with web.config settings changed.
+// on the web root or on a copy of it with web.config settings changed, whose document
+// folder stays the web root's.
 public class Server : IDisposable
 {
 	public static readonly string Repo = FindRepo();
@@ -17,10 +18,10 @@ public class Server : IDisposable
 		Root = WebRoot;
 		if (settings.Length > 0)
 		{
-			Root = Data.NewFolder();
+			Root = Data.NewFolder(Path.GetTempPath());
 			Copy(WebRoot, Root);
 			string config = File.ReadAllText(Path.Combine(Root, "web.config"));
-			foreach (var (key, value) in settings)
+			foreach (var (key, value) in settings.Append(("ts_doc_folder", Data.Docs)))
 				config = System.Text.RegularExpressions.Regex.Replace(config, "((key|name)=\"" + key + "\" (value|connectionString)=\")[^\"]*",
 					"${1}" + System.Security.SecurityElement.Escape(value));
 			File.WriteAllText(Path.Combine(Root, "web.config"), config);
@@ -59,9 +60,9 @@ public class Server : IDisposable
 
 	static void Copy(string from, string to)
 	{
-		foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+		foreach (string dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories).Where(d => !d.StartsWith(Data.Docs)))
 			Directory.CreateDirectory(dir.Replace(from, to));
-		foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+		foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories).Where(f => !f.StartsWith(Data.Docs)))
 			File.Copy(file, file.Replace(from, to));
 	}
 
@@ -89,9 +90,13 @@ public class WebRootCollection : Xunit.ICollectionFixture<WebRootServer> { }
 // Test documents: TIFFs made with libtiff-tools, with resolution tags.
 public static class Data
 {
-	public static string NewFolder()
+	// The web root's document folder, web.config's ts_doc_folder.
+	public static readonly string Docs = Path.Combine(Server.WebRoot, "App_Data/docs");
+
+	// A new folder in the document folder, or in the given one.
+	public static string NewFolder(string parent = null)
 	{
-		string dir = Path.Combine(Path.GetTempPath(), "tstest-" + Guid.NewGuid().ToString("N"));
+		string dir = Path.Combine(parent ?? Docs, "tstest-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
 		return dir;
 	}
@@ -100,7 +105,7 @@ public static class Data
 	public static string Tiff(string path, int width, int height, params byte[] greys)
 	{
 		var pages = new List<string>();
-		string work = NewFolder();
+		string work = NewFolder(Path.GetTempPath());
 		for (int i = 0; i < greys.Length; i++)
 		{
 			string ppm = work + "/" + i + ".ppm";

@@ -1,10 +1,12 @@
 using Microsoft.Data.Sqlite;
 using Xunit;
 
-// The application with its SQL Server stand-in on a port of its own.
+// The application with its SQL Server stand-in on a port of its own, and one pooled
+// connection, which each page must give back for the next to be served.
 public class SqlServerApp : Server
 {
-	public SqlServerApp() : base(("tsdb", "Data Source=tcp:127.0.0.1," + FreePort() + ";User ID=ts;Password=ts;Encrypt=false")) { }
+	public SqlServerApp() : base(("tsdb", "Data Source=tcp:127.0.0.1," + FreePort()
+		+ ";User ID=ts;Password=ts;Encrypt=false;Max Pool Size=1;Connect Timeout=5")) { }
 }
 
 // Jobs 4, 11 and 18: documents and annotations held in SQL Server.
@@ -41,7 +43,10 @@ public class SqlTests : IClassFixture<SqlServerApp>
 	{
 		string dir = Data.NewFolder();
 		Store(6, Data.Tiff(dir + "/doc.tif", 400, 300, 255, 200));
-		Assert.Equal((200, 150), Data.PngSize(server.Bytes("ViewerPage.aspx?DB=6&PN=2&WI=200")));
-		Assert.Equal(2, Data.PdfPages(server.Get("TiffPdfPage.aspx?DB=6")));
+		for (int i = 0; i < 3; i++)
+		{
+			Assert.Equal((200, 150), Data.PngSize(server.Bytes("ViewerPage.aspx?DB=6&PN=2&WI=200")));
+			Assert.Equal(2, Data.PdfPages(server.Get("TiffPdfPage.aspx?DB=6")));
+		}
 	}
 }

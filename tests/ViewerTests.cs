@@ -17,6 +17,8 @@ public class ViewerTests
 		byte[] plain = server.Bytes(url);
 		Assert.Equal((300, 400), Data.PngSize(plain));
 		Assert.NotEqual(plain, server.Bytes(url + "&SN=CONFIDENTIAL&SV=ACME"));
+		// fitted into a box of another shape, the page keeps its own
+		Assert.Equal((400, 300), Data.PngSize(server.Bytes("ViewerPage.aspx?FN=" + doc + "&WI=400&HI=400")));
 	}
 
 	[Fact]
@@ -26,9 +28,11 @@ public class ViewerTests
 		using var secure = new Server(("ts_secure_redaction", "true"));
 		string url = "ViewerPage.aspx?FN=" + doc + "&PN=2&WI=400";
 		byte[] plain = secure.Bytes(url);
-		File.WriteAllText(dir + "/doc_ann.xml", "<ts_annot><annot_page page='2'><annot_data><pdf_params>0.1 0.9 0.5 0.6</pdf_params>"
-			+ "<jso>redact</jso></annot_data></annot_page></ts_annot>");
-		Assert.NotEqual(plain, secure.Bytes(url));
+		File.WriteAllText(dir + "/doc_ann.xml", "<ts_annot><annot_page page='2'><annot_data><jso></jso></annot_data>"
+			+ "<annot_data><pdf_params>0.1 0.9 0.5 0.6</pdf_params><jso>redact</jso></annot_data></annot_page></ts_annot>");
+		var redacted = secure.Get(url);
+		Assert.Equal("image/png", redacted.Content.Headers.ContentType.MediaType);
+		Assert.NotEqual(plain, redacted.Content.ReadAsByteArrayAsync().Result);
 	}
 
 	[Fact]
@@ -37,6 +41,24 @@ public class ViewerTests
 		var response = server.Get("ViewerPage.aspx?FN=" + dir + "/none.tif");
 		Assert.Equal("image/gif", response.Content.Headers.ContentType.MediaType);
 		Assert.Contains("1003(281):" + dir + "/none.tif does not exist.", File.ReadAllText(server.Root + "/logs/tslog.txt"));
+	}
+
+	[Fact]
+	public void DocumentsOutsideTheDocumentFolderAreRefused()
+	{
+		string outside = Data.NewFolder(Path.GetTempPath());
+		string doc = Data.Tiff(outside + "/doc.tif", 400, 300, 255);
+		Assert.Contains(doc + " is outside the document folder", server.Text("ViewerPage.aspx?FN=" + doc));
+		Assert.Contains(doc + " is outside the document folder", server.Text("ViewerPage.aspx?DD=1&FN=" + doc));
+
+		File.WriteAllText(outside + "/vdoc.xml", "<ts_vdoc><ts_vdoc_path>" + doc + "</ts_vdoc_path></ts_vdoc>");
+		File.Copy(outside + "/vdoc.xml", dir + "/vdoc.xml");
+		// a virtual document outside, and one inside that lists a page outside: the error image
+		foreach (string vdoc in new[] { outside + "/vdoc.xml", dir + "/vdoc.xml" })
+			Assert.Equal("image/gif", server.Get("ViewerPage.aspx?VD=1&WI=100&FN=" + vdoc).Content.Headers.ContentType.MediaType);
+		string log = File.ReadAllText(server.Root + "/logs/tslog.txt");
+		Assert.Contains("1001:" + outside + "/vdoc.xml is outside the document folder", log);
+		Assert.Contains("1001:" + doc + " is outside the document folder", log);
 	}
 
 	[Fact]

@@ -85,7 +85,8 @@ public class MelmeMex {
 			b.Save(fl, imageCodecInfo, encoderParameters);
 
 		}
-		
+		// the bitmap that started the save takes every further page and the flush
+		Bitmap first = imgFull.PixelFormat == PixelFormat.Format1bppIndexed ? clone : b;
 
 
 		//set up to save additional frames
@@ -95,8 +96,8 @@ public class MelmeMex {
 		if (intFrameCount > 1) {
 			for (intFrame = 1; intFrame < intFrameCount; intFrame++) {
 				imgFull.SelectActiveFrame(frameDimension, intFrame);
-				// Pixel format is checked per frame; the target file follows the first frame's
-				// format, so a 1bpp page is added to clone and any other page to b.
+				// Pixel format is checked per frame: a 1bpp page is reduced to 1 bit again, any
+				// other page is redrawn; each is added to first, whatever its format.
 				if (imgFull.PixelFormat == PixelFormat.Format1bppIndexed) {
 					if (hasRedact(intFrame, an)) {
 						r = new Rectangle(0, 0, imgFull.Width, imgFull.Height);
@@ -107,13 +108,13 @@ public class MelmeMex {
 						redacted1bit = new Bitmap(imgFull.Width, imgFull.Height, PixelFormat.Format1bppIndexed);
 						reduceTo1Bit(b,redacted1bit);
 						redacted1bit.SetResolution(imgFull.HorizontalResolution, imgFull.VerticalResolution);
-						clone.SaveAdd(redacted1bit, encoderParameters);
+						first.SaveAdd(redacted1bit, encoderParameters);
 						
 					}
 					else {
 						// Unredacted bilevel pages are added straight from the source frame with
 						// no redraw.
-						clone.SaveAdd(imgFull, encoderParameters);
+						first.SaveAdd(imgFull, encoderParameters);
 
 					}
 				}
@@ -123,9 +124,9 @@ public class MelmeMex {
 					g = Graphics.FromImage(redacted);
 					g.DrawImage(imgFull, r, 0, 0, imgFull.Width, imgFull.Height, GraphicsUnit.Pixel);
 					renderRedact(g, imgFull.Height, imgFull.Width, intFrame, an);
-					// Here b is the first-page bitmap that started the multi-frame save, so
-					// SaveAdd must go to it and not to the page being added.
-					b.SaveAdd(redacted, encoderParameters);
+					// SaveAdd goes to the bitmap that started the multi-frame save, not to the
+					// page being added.
+					first.SaveAdd(redacted, encoderParameters);
 				}
 			}
 		}
@@ -134,14 +135,7 @@ public class MelmeMex {
 		encoderParameters.Param[0] = encoderParameter;
 
 
-		if (imgFull.PixelFormat == PixelFormat.Format1bppIndexed) {
-			clone.SaveAdd(encoderParameters);
-
-		}
-		else {
-			b.SaveAdd(encoderParameters);
-
-		}
+		first.SaveAdd(encoderParameters);
 		imgFull.Dispose();	
 		b.Dispose();
 		if (redacted1bit != null) {
@@ -174,7 +168,7 @@ public class MelmeMex {
 				// document.
 				if (textReader.Name.ToString() == "jso") { //doing sticy/redact on this annotation page
 					textReader.Read();
-					if (textReader.Value.ToString().Substring(0, 3) == "red") {
+					if (textReader.Value.ToString().StartsWith("red")) {
 						//return value
 						textReader.Close();
 						return true;
@@ -252,9 +246,8 @@ public class MelmeMex {
 					}
 					if (render == true && textReader.Name.ToString() == "jso") { //doing sticy/redact on this annotation page
 						textReader.Read();
-						// jso text shorter than three characters makes Substring throw; the check
-						// matches any text starting with "red".
-						if (textReader.Value.ToString().Substring(0, 3) == "red") {
+						// the check matches any text starting with "red", however short the text.
+						if (textReader.Value.ToString().StartsWith("red")) {
 							doc = doc + "\nRedact " + coord;
 							// pdf_params must hold at least four space-separated numbers, x1 y1 x2
 							// y2 as fractions of the page; Convert.ToSingle uses the current

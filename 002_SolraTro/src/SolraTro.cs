@@ -30,13 +30,13 @@ namespace SolraTro {
 		{
 			SampleCrypto objSampleCrypto;	
 			MemoryStream objMemoryStream;
-			ASCIIEncoding asciiEnc;
+			Encoding asciiEnc;
 	
 			objSampleCrypto = new SampleCrypto();
 		
 			objMemoryStream = objSampleCrypto.DecryptFile(AnFilePath, "");
 
-			asciiEnc =new ASCIIEncoding();
+			asciiEnc = Encoding.GetEncoding("windows-1252");
 
 			string x = asciiEnc.GetString(objMemoryStream.GetBuffer(), 0, (int) objMemoryStream.Length);
 
@@ -171,7 +171,7 @@ namespace SolraTro {
 
     public byte[] EncryptAnnot(string anString) {
       byte[] b = new byte[anString.Length];
-	  ASCIIEncoding asciiEnc =new ASCIIEncoding();
+	  Encoding asciiEnc = Encoding.GetEncoding("windows-1252");
       b = asciiEnc.GetBytes(anString);
       Byte key= 0x35;
       for (int i=0;i<b.Length;i++)

@@ -334,7 +334,7 @@ namespace ValteVel
 							{
 								reader.Read();
 					
-								if(reader.Value.ToString().Substring(0,"red".Length)=="red")
+								if(reader.Value.ToString().StartsWith("red"))
 								{
 									annotFile=annotFile+"\nRedact "+sSize;
 
@@ -431,7 +431,7 @@ namespace ValteVel
 
 			if(afsTextMode==1)
 			{
-                string fiFamily = "";
+                string fiFamily = afsFont;
                 if (afsFont == "Times New Roman")
                     fiFamily = "Times New Roman";
                 else if (afsFont == "Helvetica")
@@ -480,7 +480,7 @@ namespace ValteVel
 					b = Image.FromStream(SolraTro.SolraTro.GetStream(doc));
 					fd = new FrameDimension(b.FrameDimensionsList[0]);
 				}
-				catch(Exception e){}
+				catch(Exception e){renderMessage(e.ToString());HttpContext.Current.Response.End();}
 			}
 			else
 				fd = new FrameDimension(b.FrameDimensionsList[0]);
@@ -533,6 +533,7 @@ namespace ValteVel
 			{
 				b= Image.FromFile(doc);
 				renderPC();
+				b.Dispose();
 			}
 			catch(Exception e)
 			{
@@ -570,6 +571,15 @@ namespace ValteVel
 				comp=BitConverter.ToUInt16(img.GetPropertyItem(259).Value,0);
 			img.Dispose();
 			return comp;
+		}
+
+		public static string docPath(string doc)					// doc, REFUSED WHEN OUTSIDE THE SESSION'S ts_doc_folder
+		{
+			char sep=Path.DirectorySeparatorChar;
+			string folder=Path.GetFullPath(Path.Combine(HttpRuntime.AppDomainAppPath,HttpContext.Current.Session["ts_doc_folder"].ToString())).TrimEnd(sep)+sep;
+			if(!String.IsNullOrEmpty(doc) && !(Path.GetFullPath(doc.Replace('\\','/')).TrimEnd(sep)+sep).StartsWith(folder))
+				throw new HttpException(403,doc+" is outside the document folder");
+			return doc;
 		}
 		 
 		private unsafe void buffertobytearray(int buffaddr)
@@ -629,6 +639,8 @@ namespace ValteVel
 
 				// Instantiate Image object with the bitmap stream                 
 				b = Image.FromStream(new System.IO.MemoryStream ((byte[])dr[0]));
+				dr.Close();
+				con.Close();
 			}
 			catch(Exception e)
 			{
@@ -720,7 +732,7 @@ namespace ValteVel
 			if(vRes==0)vRes=this.defaultRes;
 			if(hRes==0)hRes=this.defaultRes;
 
-			decimal knownAspect = (decimal)(b.Width / b.Height) * ((decimal)vRes / (decimal)hRes);
+			decimal knownAspect = ((decimal)b.Width / (decimal)b.Height) * ((decimal)vRes / (decimal)hRes);
 			decimal givenAspect = (decimal)width / (decimal)height;
 
 			if(autoHeight)
@@ -747,6 +759,7 @@ namespace ValteVel
 			  			
 			if(imageRotation=="90")
 			{
+				bmp.Dispose();
 				bmp=new Bitmap(height,width);
 
 				g=Graphics.FromImage(bmp);
@@ -793,6 +806,7 @@ namespace ValteVel
 			}
 			else if(imageRotation=="270")
 			{
+				bmp.Dispose();
 				bmp=new Bitmap(height,width);
 
 				g=Graphics.FromImage(bmp);

@@ -1,5 +1,6 @@
 <%@ Page Language="C#" AutoEventWireup="false" Inherits="TiffServer.Pages.TiffPdfPage" %><%
-	string doc = Request["FN"];
+	string doc = ValteVel.ValteVel.docPath(Request["FN"]);
+	string an = ValteVel.ValteVel.docPath(Request["AN"]);
 	string ext = System.IO.Path.GetExtension(doc ?? "").ToLower();
 	if (Request["DB"] != null)
 	{
@@ -8,11 +9,11 @@
 			"SELECT image" + where, "SELECT annotations" + where);
 	}
 	else if (Request["VD"] != null)
-		createPDFFromVDoc(Request["AN"]);
+		createPDFFromVDoc(an);
 	else if (ext == ".png" || ext == ".jpg" || ext == ".jpeg" || System.IO.Directory.Exists(doc))
-		createPDFFromNTI(doc, Request["AN"], "");
+		createPDFFromNTI(doc, an, "");
 	else if ((string)Session["ts_net_backend"] == "CUSTOM")
-		createPDFFromCustomStream(doc, Request["AN"], "");
+		createPDFFromCustomStream(doc, an, "");
 	else
-		createPDFFromFile(doc, Request["AN"], "");
+		createPDFFromFile(doc, an, "");
 %>

@@ -16,7 +16,7 @@ namespace gdi
 			}
 			string[] MDPages = Request["PG"].Split(';');
 			this.docCount = MDPages.Length - 1;
-			doSave(Request["FN"], Request["PG"].Replace(';', ',').Split(','), Request["RT"].Split(','), MDPages);
+			doSave(ValteVel.ValteVel.docPath(Request["FN"]), Request["PG"].Replace(';', ',').Split(','), Request["RT"].Split(','), MDPages);
 		}
 	}
 }

@@ -25,7 +25,7 @@ namespace gdi
 		private void doZone()
 		{
 			//Captures the zoned area of the current page
-			string TIFFFileName = Request["FN"];
+			string TIFFFileName = ValteVel.ValteVel.docPath(Request["FN"]);
 			string pageNum = Request["PS"];
 
 			string zsx=Request["ZSX"];
@@ -191,12 +191,12 @@ namespace gdi
 					if (rotationsSplit[i+pageOffset]=="1") origPageBitmap.RotateFlip(RotateFlipType.Rotate90FlipNone);
 					if (rotationsSplit[i+pageOffset]=="2") origPageBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
 					if (rotationsSplit[i+pageOffset]=="3") origPageBitmap.RotateFlip(RotateFlipType.Rotate270FlipNone);
-					Response.Write("<BR>P="+i+","+rotationsSplit[i]);
+					Response.Write("<BR>P="+i+","+rotationsSplit[i+pageOffset]);
 					origPageBitmap.Save(fic2[x],info,epl);
 				}
 				else
 				{
-					Response.Write("<BR>Z="+i+","  + rotationsSplit[i]);
+					Response.Write("<BR>Z="+i+","  + rotationsSplit[i+pageOffset]);
 					origPageBitmap.Save(fic2[x],info,epl);				
 				}
 
@@ -209,6 +209,7 @@ namespace gdi
 					}
 					else 
 					{
+						p2.Dispose();
 						if (((string)Session["ts_net_backend"])=="CUSTOM")
 						{
 							p2=System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(TIFFFileName));
@@ -323,7 +324,7 @@ namespace gdi
 			if (hasAnnotations)
 			{
 				Response.Write("<BR>PAGES "+Pages+" does have annotations");
-				Response.Write("<BR><TEXTAREA ROWS=20 COLS=40>"+AnnotationHeader+AnnotationOutputString+AnnotationFooter+"</TEXTAREA>");
+				Response.Write("<BR><TEXTAREA ROWS=20 COLS=40>"+HttpUtility.HtmlEncode(AnnotationHeader+AnnotationOutputString+AnnotationFooter)+"</TEXTAREA>");
 				return AnnotationHeader + AnnotationOutputString + AnnotationFooter ;
 			}
 			Response.Write("<BR>PAGES "+Pages+" does NOT have annotations");

@@ -1,6 +1,7 @@
 <%@ Page Language="C#" AutoEventWireup="false" ValidateRequest="false" Inherits="gdi.tsspan" %><%
 	if (!String.IsNullOrEmpty(Request["red_tiff"]))
-		burnRedaction(Request["red_tiff"], Request["red_ann"], Request["red_arch"] ?? "");
+		burnRedaction(ValteVel.ValteVel.docPath(Request["red_tiff"]), ValteVel.ValteVel.docPath(Request["red_ann"]),
+			ValteVel.ValteVel.docPath(Request["red_arch"] ?? ""));
 	else if (Request["DB"] != null)
 	{
 		string db = System.Configuration.ConfigurationManager.ConnectionStrings["tsdb"].ConnectionString;

@@ -91,7 +91,7 @@ namespace gdi
 			else
 			if(Request["an_path"]!=null)
 			{
-				if(File.Exists(Request["an_path"]))
+				if(File.Exists(ValteVel.ValteVel.docPath(Request["an_path"])))
 				{
 					if(Session["ts_net_backend"].ToString()=="CUSTOM")
 					{
@@ -193,7 +193,7 @@ namespace gdi
 		public void saveAnnotationsToFile()
 		{
 			int i=0;
-			annots=Regex.Unescape(Request.Form["annots"].ToString());
+			annots=Request.Form["annots"].ToString();
 			
 			i++;	
 			while(Request.Form["annots"+i]!=""&&Request.Form["annots"+i]!=null) 
@@ -201,8 +201,9 @@ namespace gdi
 				annots+=Request.Form["annots"+i];
 				i++;
 			}
+			annots=Regex.Unescape(annots);
 		
-			String FN=Request["anfile"].ToString();
+			String FN=ValteVel.ValteVel.docPath(Request["anfile"].ToString());
 			String msg="";
 			
 			FileStream fs=null;
@@ -230,7 +231,7 @@ namespace gdi
 			}
 			catch(System.Exception)
 			{
-				HttpContext.Current.Response.Write("<SCRIPT>alert('Error Opening "+FN.Replace("\\","/")+"');location='tsspan.aspx';</SCRIPT>");
+				HttpContext.Current.Response.Write("<SCRIPT>alert('Error Opening "+HttpUtility.JavaScriptStringEncode(FN.Replace("\\","/"))+"');location='tsspan.aspx';</SCRIPT>");
 				Response.End();
 			}
 		

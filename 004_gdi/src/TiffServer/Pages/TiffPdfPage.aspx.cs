@@ -36,7 +36,7 @@ namespace TiffServer.Pages
             string doc;
             FileStream stream;
             XmlTextReader xmlreader = null;
-            string fileName = Request["FN"];
+            string fileName = ValteVel.ValteVel.docPath(Request["FN"]);
             string docType = "file";
             string vDocString = "";
 
@@ -75,14 +75,14 @@ namespace TiffServer.Pages
 
                         if (xmlreader.Name.Equals("ts_vdoc_path"))
                         {
-                            docFiles.Insert(docCount, xmlreader.ReadString());
+                            docFiles.Insert(docCount, ValteVel.ValteVel.docPath(xmlreader.ReadString()));
                             docCount++;
                         }
                     }
                 }
             }
             catch (Exception)
-            { }
+            { throw; }
             finally
             {
                 if (xmlreader != null)
@@ -148,6 +148,8 @@ namespace TiffServer.Pages
             pt.Y = Height / 2;
 
             g.FillRectangle(Paintbrush, x, y, width, height);
+            Paintbrush.Dispose();
+            mx.Dispose();
         }
         public bool checkRedact(string doc)
         {
@@ -168,8 +170,8 @@ namespace TiffServer.Pages
                     if (xmlreader.Name.ToString() == "jso")
                     {
                         xmlreader.Read();
-                        jso = xmlreader.Value.ToString().Substring(0, 3);
-                        if (jso == "red")
+                        jso = xmlreader.Value.ToString();
+                        if (jso.StartsWith("red"))
                         {
                             xmlreader.Close();
                             return(true);
@@ -221,8 +223,8 @@ namespace TiffServer.Pages
                         if (bFound && xmlreader.Name.ToString() == "jso")
                         {
                             xmlreader.Read();
-                            jso = xmlreader.Value.ToString().Substring(0, 3);
-                            if (jso == "red")
+                            jso = xmlreader.Value.ToString();
+                            if (jso.StartsWith("red"))
                             {
                                 docuri=docuri + "\nRedact "+pdf_params;
                                 string[] values = pdf_params.Split(' ');
@@ -308,6 +310,7 @@ namespace TiffServer.Pages
 			FileStream outFileStream;
 
 			int FrameCount, i;
+			int page = 0;
 			inFileStream = new FileStream(doc,  System.IO.FileMode.Open,
 				System.IO.FileAccess.Read);
 			outFileStream = new FileStream(output, FileMode.Create,
@@ -320,7 +323,8 @@ namespace TiffServer.Pages
 			if (Request["PSX"]!=null && Request["PSX"].ToString() !="")
 			{
 				FrameCount=1;
-				img.SelectActiveFrame(frame, int.Parse(Request["PS"]));
+				page = int.Parse(Request["PS"]);
+				img.SelectActiveFrame(frame, page);
 			}
 			else
 			{
@@ -355,7 +359,7 @@ namespace TiffServer.Pages
 				img.Width, img.Height, GraphicsUnit.Pixel);
 
 			bmp1.SetResolution(img.HorizontalResolution,img.VerticalResolution);
-			renderRedact(g, img.Height, img.Width, 0, an);
+			renderRedact(g, img.Height, img.Width, page, an);
 
 			tiffinfo = GetEncoderInfo("image/tiff");
 			tiffenc = System.Drawing.Imaging.Encoder.SaveFlag;
@@ -497,7 +501,6 @@ namespace TiffServer.Pages
 					img = System.Drawing.Image.FromStream(rStream);
 				}
 			}
-			rStream.Close();
 
 			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
 			int i;
@@ -528,20 +531,22 @@ namespace TiffServer.Pages
 			{
 				for (j=1;j<files.Length;j++)
 				{
+					FileStream pageStream = null;
 					if ((string)Session["ts_net_backend"] == "CUSTOM")
 					{
 						ni = System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(files[j]));
 					}
 					else
 					{
-						rStream = new FileStream(files[j], 
+						pageStream = new FileStream(files[j], 
 						FileMode.Open, 
 						FileAccess.Read);
-						ni = System.Drawing.Image.FromStream(rStream);
-						rStream.Close();
+						ni = System.Drawing.Image.FromStream(pageStream);
 					}
 					img.SaveAdd(ni, ep);
 					ni.Dispose();
+					if (pageStream != null)
+						pageStream.Close();
 				}
 			}
 
@@ -578,7 +583,8 @@ namespace TiffServer.Pages
 				{
 					Response.Write("STEP "+step+" : AnFile="+an+"<BR>"+errmsg.Message);
 					Response.Write(errmsg.StackTrace);
-					mystream.Close();
+					if (mystream != null)
+						mystream.Close();
 					Response.End();
 				}
 				createPDFFromFile(TempFile, xmlFile, rx);
@@ -600,56 +606,56 @@ namespace TiffServer.Pages
                     doc = redactTIFFFile(doc, an);
                 }
             }
-            string PDFUrl = "tiffpilot.exe?FN=" + doc + "&PD=1";
+            string PDFUrl = "tiffpilot.exe?FN=" + HttpUtility.UrlEncode(doc) + "&PD=1";
 
             if (Request["SS"] != null && Request["SS"].ToString() != "")
             {
-                PDFUrl = PDFUrl + "&SS=" + Request["SS"].ToString();
+                PDFUrl = PDFUrl + "&SS=" + HttpUtility.UrlEncode(Request["SS"]);
             }
             if (Request["SN"] != null && Request["SN"].ToString() != "")
             {
-                PDFUrl = PDFUrl + "&SN=" + Request["SN"].ToString();
+                PDFUrl = PDFUrl + "&SN=" + HttpUtility.UrlEncode(Request["SN"]);
             }
             if (Request["SV"] != null && Request["SV"].ToString() != "")
             {
-                PDFUrl = PDFUrl + "&SV=" + Request["SV"].ToString();
+                PDFUrl = PDFUrl + "&SV=" + HttpUtility.UrlEncode(Request["SV"]);
             }
             if (Request["PSX"] != null && Request["PSX"].ToString() != "")
             {
-                PDFUrl = PDFUrl + "&PSX=" + Request["PSX"].ToString();
+                PDFUrl = PDFUrl + "&PSX=" + HttpUtility.UrlEncode(Request["PSX"]);
             }
             if (Request["PSY"] != null && Request["PSY"].ToString() != "")
             {
-                PDFUrl = PDFUrl + "&PSY=" + Request["PSY"].ToString();
+                PDFUrl = PDFUrl + "&PSY=" + HttpUtility.UrlEncode(Request["PSY"]);
             }
             if (Request["PEX"] != null && Request["PEX"].ToString() != "")
             {
-                PDFUrl = PDFUrl + "&PEX=" + Request["PEX"].ToString();
+                PDFUrl = PDFUrl + "&PEX=" + HttpUtility.UrlEncode(Request["PEX"]);
             }
             if (Request["PEY"] != null && Request["PEY"].ToString() != "")
             {
-                PDFUrl = PDFUrl + "&PEY=" + Request["PEY"].ToString();
+                PDFUrl = PDFUrl + "&PEY=" + HttpUtility.UrlEncode(Request["PEY"]);
             }
             if (rx != "1")
             {
                 if (Request["AN"] != null && Request["AN"].ToString() != "")
                 {
-                    PDFUrl = PDFUrl + "&AN=" + an;
+                    PDFUrl = PDFUrl + "&AN=" + HttpUtility.UrlEncode(an);
                 }
             }
             if (Request["PN"] != null && Request["PN"].ToString() != "")
             {
-                PDFUrl = PDFUrl + "&PN=" + Request["PN"].ToString();
+                PDFUrl = PDFUrl + "&PN=" + HttpUtility.UrlEncode(Request["PN"]);
             }
             if (Request["PS"] != null && Request["PS"].ToString() != "")
             {
                 if (Request["PSX"] != null && Request["PSX"].ToString() != "")
                 {
-                    PDFUrl = PDFUrl + "&PS=" + Request["PS"].ToString();
+                    PDFUrl = PDFUrl + "&PS=" + HttpUtility.UrlEncode(Request["PS"]);
                 }
                 else
                 {
-                    PDFUrl = PDFUrl + "&PS=" + Request["PS"].ToString();
+                    PDFUrl = PDFUrl + "&PS=" + HttpUtility.UrlEncode(Request["PS"]);
                 }
             }
 
@@ -722,6 +728,7 @@ namespace TiffServer.Pages
 				}
 			}
 			myReader.Close();
+			myConnection.Close();
 
 			createPDFFromFile(doc, an, "");
 		}
@@ -780,7 +787,8 @@ namespace TiffServer.Pages
 			{
 				Response.Write("STEP "+step+" : AnFile="+AnFile+"<BR>"+errmsg.Message);
 				Response.Write(errmsg.StackTrace);
-				mystream.Close();
+				if (mystream != null)
+					mystream.Close();
 				Response.End();
 			}
 			createPDFFromFile(doc, an, rx);

@@ -61,7 +61,7 @@ namespace TiffServer.Pages
 				}
 				else
 				{
-					FileStream fs = new FileStream(sPrmFileName, FileMode.Open);
+					FileStream fs = new FileStream(ValteVel.ValteVel.docPath(sPrmFileName), FileMode.Open);
 					xmlr = new XmlTextReader(fs);
 				}
 				xmlr.XmlResolver=null;
@@ -82,7 +82,7 @@ namespace TiffServer.Pages
 						}
 						if(xmlr.Name.Equals("ts_vdoc_path")) 
 						{
-							aFileNames.Insert(fileCount,xmlr.ReadString());
+							aFileNames.Insert(fileCount,ValteVel.ValteVel.docPath(xmlr.ReadString()));
 							fileCount++;
 						}
 					}
@@ -93,6 +93,7 @@ namespace TiffServer.Pages
 				if(debug == true)
 					t.writeToTSLog("renderMessage:ID="+Request.ServerVariables["AUTH_USER"]+":SID="+Session.SessionID+":ERROR="+exception.Message);
 				t.renderMessage("1001:"+exception.Message+" SessionXML='"+sessionXML+"'.  File number= "+FileNumber);
+				Response.End();
 			}
 			finally
 			{
@@ -252,7 +253,7 @@ namespace TiffServer.Pages
 
 		public void decryptDoc()
 		{
-			String fileName=Request["FN"].ToString();
+			String fileName=ValteVel.ValteVel.docPath(Request["FN"].ToString());
 			FileInfo fi=new FileInfo(fileName);
  			if ((string)HttpContext.Current.Session["ts_net_backend"] != "CUSTOM" && !fi.Exists)
  			{
@@ -269,11 +270,11 @@ namespace TiffServer.Pages
 		{
 			String fileTypes="png,jpg,jpeg";
 			String fileExt=file.Substring(file.LastIndexOf(".")+1);
-			if(fileTypes.IndexOf(fileExt.ToLower()) >=0)
+			if(Array.IndexOf(fileTypes.Split(','),fileExt.ToLower()) >=0)
 				return true;
 			fileTypes="png.enc";
 			fileExt=file.Substring(file.IndexOf(".")+1);
-			if(fileTypes.IndexOf(fileExt.ToLower()) >=0)
+			if(fileTypes==fileExt.ToLower())
 				return true;
 			return false;
 		}			
@@ -284,7 +285,7 @@ namespace TiffServer.Pages
 			String imgFileName="";
 			
 			if(Request["FN"]!=null)
-				imgFileName=Request["FN"].ToString();
+				imgFileName=ValteVel.ValteVel.docPath(Request["FN"].ToString());
 			bool useVDoc=false;
  			if ((string)HttpContext.Current.Session["ts_net_backend"] == "CUSTOM")
  			{
@@ -325,7 +326,7 @@ namespace TiffServer.Pages
  				{
 					Response.ContentType="text/html";
 					HttpContext.Current.Response.Write("afPageCount="+(fileNames.Length-fileNames1.Length-fileNames2.Length)+";isJPEGTIFF=0;");
-					if(isNonTIFFImage(fileNames[0].FullName))
+					if(fileNames.Length>0 && isNonTIFFImage(fileNames[0].FullName))
 						HttpContext.Current.Response.Write("isPNG=1;");
 					Response.End();
  				}
@@ -339,6 +340,7 @@ namespace TiffServer.Pages
 							fileIndexes[fileCount]=i;
 							fileCount++;
 						}
+					Array.Resize(ref fileIndexes,fileCount);
 					imgFileName=fileNames[fileIndexes[fileNo]].FullName;
  				}
 			}
