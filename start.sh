@@ -3,7 +3,7 @@
 # Usage: ./start.sh PORT [WEBROOT]   (build first: dotnet build gdi.csproj). Stops on Ctrl-C or TERM.
 set -u
 port=${1:?usage: start.sh PORT [WEBROOT]}
-root=$(cd "${2:-$(dirname "$0")/004_gdi/src/gdi}" && pwd)
+root=$(cd "${2:-$(dirname "$0")/gdi}" && pwd)
 run=$(mktemp -d)
 mkdir -p "$root/logs" "$root/temp" "$root/c:/temp" "$root/App_Data/docs"
 cat > "$run/nginx.conf" <<CONF

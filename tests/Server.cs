@@ -8,7 +8,7 @@ using System.Net.Sockets;
 public class Server : IDisposable
 {
 	public static readonly string Repo = FindRepo();
-	public static readonly string WebRoot = Path.Combine(Repo, "004_gdi/src/gdi");
+	public static readonly string WebRoot = Path.Combine(Repo, "gdi");
 	public readonly string Root;
 	public readonly HttpClient Http;
 	readonly Process process;
