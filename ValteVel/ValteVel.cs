@@ -168,7 +168,7 @@ namespace ValteVel
 
 			Rectangle r=new Rectangle(0,0,w,h);
 
-			graphic.FillRectangle(Brushes.White,0,0,500,500);
+			graphic.FillRectangle(Brushes.White,0,0,w,h);
 			graphic.DrawString(s,f,Brushes.Red,r,StringFormat.GenericTypographic);	
 			bmp.Save(HttpContext.Current.Response.OutputStream,ImageFormat.Gif);
 

@@ -178,12 +178,11 @@ namespace gdi
 				Response.Write("<BR>**3");
 				if (origPageBitmap.PixelFormat == PixelFormat.Format1bppIndexed)
 				{
-					// CCITT4 for bilevel pages, LZW otherwise
-					epl.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression,(long)4);
+					epl.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression,(long)EncoderValue.CompressionCCITT4);
 				}
 				else
 				{
-					epl.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression,(long)2);
+					epl.Param[1] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression,(long)EncoderValue.CompressionLZW);
 				}
 
 				if (rotationsSplit[i+pageOffset]!="0") 
