@@ -12,9 +12,8 @@ public class MelmeMex {
 	//redact image based on filename, annotation and archivefile
 	public string redactTIFFFile(string doc, string an, string archiveFile) {
 
-		string logFileName = doc;
 		FileStream fs = new FileStream(archiveFile, FileMode.Open, FileAccess.Read);
-		FileStream fl = new FileStream(logFileName, FileMode.Create, FileAccess.Write);
+		FileStream fl = new FileStream(doc, FileMode.Create, FileAccess.Write);
 		int intFrameCount, intFrame;
 		Image imgFull = null;
 
@@ -30,9 +29,6 @@ public class MelmeMex {
 		System.Drawing.Imaging.Encoder encoder;
 		System.Drawing.Imaging.EncoderParameter encoderParameter;
 		System.Drawing.Imaging.EncoderParameters encoderParameters;
-		// create the parameters object for our bitmap totalpages
-		EncoderParameters encoderParametersFrame = new EncoderParameters(1);
-		encoderParametersFrame.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
 		// We need the correct MIME type as a string to use with the GetImageEncoders proc
 		System.Drawing.Imaging.ImageCodecInfo[] encoders;
 		encoders = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
@@ -147,17 +143,16 @@ public class MelmeMex {
 
 		fs.Close();
 		fl.Close();
-		return logFileName;
+		return doc;
 	}
 	//is there a redact associated with the file
 	public bool checkRedact(string doc) {
-		string logFileName = doc;
-		if (!File.Exists(logFileName)) {
+		if (!File.Exists(doc)) {
 
 			return false;
 		}
 
-		XmlTextReader textReader = new XmlTextReader(logFileName);
+		XmlTextReader textReader = new XmlTextReader(doc);
 		textReader.XmlResolver = null;
 		// Read until end of file
 		while (textReader.Read()) {
@@ -166,9 +161,9 @@ public class MelmeMex {
 			if (nType == XmlNodeType.Element) {
 				// Any jso element whose text starts with "red", on any page, marks the whole
 				// document.
-				if (textReader.Name.ToString() == "jso") { //doing sticy/redact on this annotation page
+				if (textReader.Name == "jso") { //doing sticy/redact on this annotation page
 					textReader.Read();
-					if (textReader.Value.ToString().StartsWith("red")) {
+					if (textReader.Value.StartsWith("red")) {
 						//return value
 						textReader.Close();
 						return true;
@@ -187,9 +182,6 @@ public class MelmeMex {
 		float TY = 0;
 		float X = 0;
 		float TX = 0;
-		System.Drawing.Drawing2D.Matrix matrix = new System.Drawing.Drawing2D.Matrix();
-		System.Drawing.Point center;
-		center = new System.Drawing.Point();
 		X = x1 * Width;
 		// Annotation y runs bottom-up (0 at the page foot), so it is flipped to GDI+ top-down
 		// pixels; with Height 1000 and y1 0.8, the box top lands at row 200.
@@ -198,8 +190,6 @@ public class MelmeMex {
 		// for a positive size; a reversed pair gives a negative size and nothing is filled.
 		TY = ((1 - y2) * Height) - ((1 - y1) * Height);
 		TX = (x2 * Width) - (x1 * Width);
-		center.X = Width / 2;
-		center.Y = Height / 2;
 		g.FillRectangle(solidBrush, X, Y, TX, TY);
 	}
 	// parse the redact annototations and render
@@ -208,15 +198,14 @@ public class MelmeMex {
 		// page="1".
 		pageNumber++;
 		Boolean render = false;
-		string logFileName = doc;
 		string coord = "";
 		string[] values;
-		if (!File.Exists(logFileName)) {
+		if (!File.Exists(doc)) {
 
 			return;
 		}
 
-		XmlTextReader textReader = new XmlTextReader(logFileName);
+		XmlTextReader textReader = new XmlTextReader(doc);
 		textReader.XmlResolver = null;
 		// Read until end of file
 		string nodeName;
@@ -224,7 +213,7 @@ public class MelmeMex {
 			XmlNodeType nType = textReader.NodeType;
 			// if node type is an element
 			if (nType == XmlNodeType.Element) {
-				if (textReader.Name.ToString() == "annot_page") {
+				if (textReader.Name == "annot_page") {
 					// Every new annot_page resets the flag, so pdf_params and jso only count while
 					// inside the matching page.
 					render = false;
@@ -233,21 +222,20 @@ public class MelmeMex {
 					//need to make sure this is a match
 					if (nodeName == pageNumber.ToString()) {
 						render = true;
-						// doc only builds a trace string here; the file name was already copied to
-						// logFileName.
+						// from here doc only builds a trace string; the reader already has the file.
 						doc = doc + "\nPage " + nodeName;
 
 					}
 				}
 				else {
-					if (render == true && textReader.Name.ToString() == "pdf_params") { //doing sticy/redact on this annotation page
+					if (render == true && textReader.Name == "pdf_params") { //doing sticy/redact on this annotation page
 						textReader.Read();
-						coord = textReader.Value.ToString();
+						coord = textReader.Value;
 					}
-					if (render == true && textReader.Name.ToString() == "jso") { //doing sticy/redact on this annotation page
+					if (render == true && textReader.Name == "jso") { //doing sticy/redact on this annotation page
 						textReader.Read();
 						// the check matches any text starting with "red", however short the text.
-						if (textReader.Value.ToString().StartsWith("red")) {
+						if (textReader.Value.StartsWith("red")) {
 							doc = doc + "\nRedact " + coord;
 							// pdf_params must hold at least four space-separated numbers, x1 y1 x2
 							// y2 as fractions of the page; Convert.ToSingle uses the current
@@ -270,13 +258,12 @@ public class MelmeMex {
 	//is there a redact on the current page
 	public bool hasRedact(int pageNumber, string doc) {
 		pageNumber++;
-		string logFileName = doc;
 		string nodeName;
-		if (!File.Exists(logFileName)) {
+		if (!File.Exists(doc)) {
 
 			return false;
 		}
-		XmlTextReader textReader = new XmlTextReader(logFileName);
+		XmlTextReader textReader = new XmlTextReader(doc);
 		textReader.XmlResolver = null;
 		// Read until end of file
 		Boolean render = false;
@@ -284,7 +271,7 @@ public class MelmeMex {
 			XmlNodeType nType = textReader.NodeType;
 			// if node type is an element
 			if (nType == XmlNodeType.Element) {
-				if (textReader.Name.ToString() == "annot_page") {
+				if (textReader.Name == "annot_page") {
 					render = false;
 					nodeName = textReader.GetAttribute("page");
 
@@ -299,7 +286,7 @@ public class MelmeMex {
 
 					// Any jso on the page counts here, even one that is not a redaction, so a page
 					// may be redrawn with no box added.
-					if (render == true && textReader.Name.ToString() == "jso") { //doing sticy/redact on this annotation page
+					if (render == true && textReader.Name == "jso") { //doing sticy/redact on this annotation page
 						textReader.Close();
 						return true;
 					}

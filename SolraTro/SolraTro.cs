@@ -10,12 +10,8 @@ namespace SolraTro {
     }
     public static MemoryStream GetStream(string TIFFFilePath) {
       SampleCrypto objSampleCrypto = new  SampleCrypto();
-      
-      MemoryStream objMemoryStream;
 
-      objMemoryStream = objSampleCrypto.DecryptFile(TIFFFilePath, "");
-
-      return objMemoryStream;
+      return objSampleCrypto.DecryptFile(TIFFFilePath, "");
     }
     public static string GetAnnotations(string AnFilePath)
     {
@@ -64,7 +60,7 @@ namespace SolraTro {
 	    SampleCrypto objSampleCrypto = new SampleCrypto();
         FileStream objFileStream;
         StreamWriter objStreamWriter;
-        Encoding ascii = Encoding.GetEncoding("windows-1252");;
+        Encoding ascii = Encoding.GetEncoding("windows-1252");
         
         objFileStream = new FileStream(FilePath, FileMode.Create, FileAccess.Write);
         objStreamWriter = new StreamWriter(objFileStream,ascii);
@@ -170,9 +166,8 @@ namespace SolraTro {
   public class SampleCrypto {
 
     public byte[] EncryptAnnot(string anString) {
-      byte[] b = new byte[anString.Length];
 	  Encoding asciiEnc = Encoding.GetEncoding("windows-1252");
-      b = asciiEnc.GetBytes(anString);
+      byte[] b = asciiEnc.GetBytes(anString);
       Byte key= 0x35;
       for (int i=0;i<b.Length;i++)
         b[i] = (byte) (b[i]-key);

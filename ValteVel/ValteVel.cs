@@ -46,11 +46,11 @@ namespace ValteVel
 		public ValteVel()
 		{
 			isLicensed=ValidateLicense();
-			short p_return = Victorversion();
-			string appFullPath=System.Reflection.Assembly.GetAssembly(this.GetType()).CodeBase.ToString();
+			Victorversion();
+			string appFullPath=System.Reflection.Assembly.GetAssembly(this.GetType()).CodeBase;
 			appDir=appFullPath.Substring(appFullPath.IndexOf("file:///")+7);
 			appDir=appDir.Substring(0,appDir.IndexOf("/bin/"));
-			tempDir=this.appDir+"/temp/"+HttpContext.Current.Session.SessionID.ToString();
+			tempDir=this.appDir+"/temp/"+HttpContext.Current.Session.SessionID;
 		}
 
 		public float doAngle(int w,int h)
@@ -60,10 +60,10 @@ namespace ValteVel
 			float x=0;
 			float angle=0;
 
-			a=(float)w;	// adjacent
-			b=(float)h;	// opposite
+			a=w;	// adjacent
+			b=h;	// opposite
 			x=(float)Math.Sqrt(a*a+b*b);	// hypotenuse
-			angle=(float)1*(float)Math.Acos(a/x)*180/3.1416F;
+			angle=(float)Math.Acos(a/x)*180/3.1416F;
 			return angle;
 		}
 
@@ -78,7 +78,7 @@ namespace ValteVel
 			FileInfo fi;
 			string sLine;
 
-			string fileName=System.Reflection.Assembly.GetAssembly(this.GetType()).CodeBase.ToString();
+			string fileName=System.Reflection.Assembly.GetAssembly(this.GetType()).CodeBase;
 			string appDir=fileName.Substring(fileName.IndexOf("file:///")+7);
 			appDir=appDir.Substring(0,appDir.IndexOf("/bin/"));
 
@@ -313,7 +313,7 @@ namespace ValteVel
 				XmlNodeType nType = reader.NodeType;
 				if (nType == XmlNodeType.Element)
 				{
-					if(reader.Name.ToString() == "annot_page")
+					if(reader.Name == "annot_page")
 					{
 						bPageFound=false;
 						sPage=reader.GetAttribute("page");
@@ -325,16 +325,16 @@ namespace ValteVel
 					}
 					else
 						{
-							if(bPageFound && reader.Name.ToString() == "pdf_params")
+							if(bPageFound && reader.Name == "pdf_params")
 							{
 								reader.Read();						
-								sSize=reader.Value.ToString();
+								sSize=reader.Value;
 							}
-							if(bPageFound && reader.Name.ToString() == "jso")
+							if(bPageFound && reader.Name == "jso")
 							{
 								reader.Read();
 					
-								if(reader.Value.ToString().StartsWith("red"))
+								if(reader.Value.StartsWith("red"))
 								{
 									annotFile=annotFile+"\nRedact "+sSize;
 
@@ -431,19 +431,11 @@ namespace ValteVel
 
 			if(afsTextMode==1)
 			{
-                string fiFamily = afsFont;
-                if (afsFont == "Times New Roman")
-                    fiFamily = "Times New Roman";
-                else if (afsFont == "Helvetica")
-                    fiFamily = "Helvetica";
-                else if (afsFont == "Courier")
-                    fiFamily = "Courier";
-
 		        float ht = size.Height;
 
 		        p.AddString(
 		            afsText,
-		            new FontFamily(fiFamily),
+		            new FontFamily(afsFont),
 		            0,
 		            ht,
 		            r,
@@ -772,9 +764,6 @@ namespace ValteVel
 				b.RotateFlip(RotateFlipType.Rotate90FlipNone);
 				g.DrawImage(b,r,0,0,b.Width,b.Height,GraphicsUnit.Pixel);
 			
-				System.Drawing.FontFamily fm=new System.Drawing.FontFamily("Arial");
-				Font f=new Font(fm,12);
-			
 				if(!isLicensed)trialStamp(g,r);	
 
 				if(stampCount>0)
@@ -834,12 +823,6 @@ namespace ValteVel
 				r=new Rectangle(0,0,width,height);
 			
 				g.DrawImage(b,r,0,0,b.Width,b.Height,GraphicsUnit.Pixel);
-			
-				System.Drawing.FontFamily fm=new System.Drawing.FontFamily("Arial");
-				Font f=new Font(fm,12);
-				StringFormat sf=new StringFormat();
-				sf.Alignment=StringAlignment.Far;
-				sf.LineAlignment=StringAlignment.Far;
 			
 				if(!isLicensed)trialStamp(g,r);	
 				if(stampCount>0)

@@ -50,8 +50,8 @@ namespace gdi
 			fd =new FrameDimension(origPageBitmap.FrameDimensionsList[0]);
 			origPageBitmap.SelectActiveFrame(fd,int.Parse(pageNum)-1);
 
-			double ImageHeight =(double)origPageBitmap.Height ;
-			double ImageWidth =(double)origPageBitmap.Width ;
+			double ImageHeight =origPageBitmap.Height ;
+			double ImageWidth =origPageBitmap.Width ;
 
 			double zoneSX=double.Parse(zsx);
 			double zoneSY=double.Parse(zsy);
@@ -372,7 +372,7 @@ namespace gdi
 		private void doArchive(String TIFFFileName, String AnnotationFileName)
 		{
 			DateTime current = System.DateTime.UtcNow;
-			String dirname=Session["edit_arch_folder"] +"\\"+ current.Ticks.ToString();
+			String dirname=Session["edit_arch_folder"] +"\\"+ current.Ticks;
 			String fullTIFFFileName = dirname + TIFFFileName.Substring(TIFFFileName.LastIndexOf("\\")+1);
 			String fullAnnotationFileName = dirname + AnnotationFileName.Substring(AnnotationFileName.LastIndexOf("\\")+1);
 			System.IO.File.Copy(TIFFFileName,fullTIFFFileName);

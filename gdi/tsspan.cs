@@ -42,7 +42,7 @@ namespace gdi
 				if(red_arch=="")
 				{
 					String realPath=HttpContext.Current.Server.MapPath(".");
-					fn=realPath+"/temp/"+HttpContext.Current.Session.SessionID.ToString();
+					fn=realPath+"/temp/"+HttpContext.Current.Session.SessionID;
 					if (!System.IO.Directory.Exists(fn))
 					{
 						System.IO.Directory.CreateDirectory(fn);

@@ -81,8 +81,6 @@ namespace TiffServer.Pages
                     }
                 }
             }
-            catch (Exception)
-            { throw; }
             finally
             {
                 if (xmlreader != null)
@@ -133,33 +131,23 @@ namespace TiffServer.Pages
         {
             SolidBrush Paintbrush = new SolidBrush(Color.Black);
             float x, y, width, height;
-            Point pt;
-
-
-            Matrix mx = new Matrix();
-            pt = new Point();
 
             x = (x1) * Width;
             y = (1.0f - y1) * Height;
             width = ((x2) * Width - (x1) * Width);
             height = ((1.0f - y2) * Height - (1.0f - y1) * Height);
 
-            pt.X = Width / 2;
-            pt.Y = Height / 2;
-
             g.FillRectangle(Paintbrush, x, y, width, height);
             Paintbrush.Dispose();
-            mx.Dispose();
         }
         public bool checkRedact(string doc)
         {
-            string docuri = doc;
-            if (!File.Exists(docuri))
+            if (!File.Exists(doc))
             {
                 return (false);
             }
             string jso;
-            XmlTextReader xmlreader = new XmlTextReader(docuri);
+            XmlTextReader xmlreader = new XmlTextReader(doc);
             xmlreader.XmlResolver = null;
 
             while (xmlreader.Read())
@@ -167,10 +155,10 @@ namespace TiffServer.Pages
                 XmlNodeType nType = xmlreader.NodeType;
                 if (nType == XmlNodeType.Element)
                 {
-                    if (xmlreader.Name.ToString() == "jso")
+                    if (xmlreader.Name == "jso")
                     {
                         xmlreader.Read();
-                        jso = xmlreader.Value.ToString();
+                        jso = xmlreader.Value;
                         if (jso.StartsWith("red"))
                         {
                             xmlreader.Close();
@@ -185,15 +173,14 @@ namespace TiffServer.Pages
          public void renderRedact(Graphics g, int Height, int Width, int pageNumber, string doc)
         {
             pageNumber++;
-            string docuri=doc;
             string pdf_params="";
-            if (!File.Exists(docuri))
+            if (!File.Exists(doc))
             {
                 return;
             }
            
             string jso;
-            XmlTextReader xmlreader = new XmlTextReader(docuri);
+            XmlTextReader xmlreader = new XmlTextReader(doc);
             xmlreader.XmlResolver = null;
             string attr;
             Boolean bFound = false;
@@ -202,36 +189,36 @@ namespace TiffServer.Pages
                 XmlNodeType nType = xmlreader.NodeType;
                 if (nType == XmlNodeType.Element)
                 {
-                    if (xmlreader.Name.ToString() == "annot_page")
+                    if (xmlreader.Name == "annot_page")
                     {
                         bFound = false;
                         attr = xmlreader.GetAttribute("page");
                         if (attr == pageNumber.ToString())
                         {
                             bFound = true;
-                            docuri = docuri +"\nPage "+attr;
+                            doc = doc +"\nPage "+attr;
                         }
                     }
                     else
                     {
-                        if (bFound && xmlreader.Name.ToString() == "pdf_params")
+                        if (bFound && xmlreader.Name == "pdf_params")
                         {
                             xmlreader.Read();
-                            pdf_params = xmlreader.Value.ToString();
+                            pdf_params = xmlreader.Value;
 
                         }
-                        if (bFound && xmlreader.Name.ToString() == "jso")
+                        if (bFound && xmlreader.Name == "jso")
                         {
                             xmlreader.Read();
-                            jso = xmlreader.Value.ToString();
+                            jso = xmlreader.Value;
                             if (jso.StartsWith("red"))
                             {
-                                docuri=docuri + "\nRedact "+pdf_params;
+                                doc=doc + "\nRedact "+pdf_params;
                                 string[] values = pdf_params.Split(' ');
-                                docuri = docuri + "\n" + values[0];
-                                docuri = docuri + "\n" + values[1];
-                                docuri = docuri + "\n" + values[2];
-                                docuri = docuri + "\n" + values[3];
+                                doc = doc + "\n" + values[0];
+                                doc = doc + "\n" + values[1];
+                                doc = doc + "\n" + values[2];
+                                doc = doc + "\n" + values[3];
 
                                 doRedact(g, Height, Width, Convert.ToSingle(values[0]), Convert.ToSingle(values[1]),
                                                  Convert.ToSingle(values[2]), Convert.ToSingle(values[3]));
@@ -320,7 +307,7 @@ namespace TiffServer.Pages
 			img= System.Drawing.Image.FromStream(inFileStream);
 			FrameDimension frame=new FrameDimension(img.FrameDimensionsList[0]);
 
-			if (Request["PSX"]!=null && Request["PSX"].ToString() !="")
+			if (Request["PSX"]!=null && Request["PSX"] !="")
 			{
 				FrameCount=1;
 				page = int.Parse(Request["PS"]);
@@ -337,8 +324,6 @@ namespace TiffServer.Pages
 			System.Drawing.Imaging.Encoder tiffenc;
 			EncoderParameter tiffparam0;
 			EncoderParameters saveParams;
-			EncoderParameters paramZ4 = new EncoderParameters(1);
-			paramZ4.Param[0]=new EncoderParameter(System.Drawing.Imaging.Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
 
 			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
 
@@ -608,48 +593,48 @@ namespace TiffServer.Pages
             }
             string PDFUrl = "tiffpilot.exe?FN=" + HttpUtility.UrlEncode(doc) + "&PD=1";
 
-            if (Request["SS"] != null && Request["SS"].ToString() != "")
+            if (Request["SS"] != null && Request["SS"] != "")
             {
                 PDFUrl = PDFUrl + "&SS=" + HttpUtility.UrlEncode(Request["SS"]);
             }
-            if (Request["SN"] != null && Request["SN"].ToString() != "")
+            if (Request["SN"] != null && Request["SN"] != "")
             {
                 PDFUrl = PDFUrl + "&SN=" + HttpUtility.UrlEncode(Request["SN"]);
             }
-            if (Request["SV"] != null && Request["SV"].ToString() != "")
+            if (Request["SV"] != null && Request["SV"] != "")
             {
                 PDFUrl = PDFUrl + "&SV=" + HttpUtility.UrlEncode(Request["SV"]);
             }
-            if (Request["PSX"] != null && Request["PSX"].ToString() != "")
+            if (Request["PSX"] != null && Request["PSX"] != "")
             {
                 PDFUrl = PDFUrl + "&PSX=" + HttpUtility.UrlEncode(Request["PSX"]);
             }
-            if (Request["PSY"] != null && Request["PSY"].ToString() != "")
+            if (Request["PSY"] != null && Request["PSY"] != "")
             {
                 PDFUrl = PDFUrl + "&PSY=" + HttpUtility.UrlEncode(Request["PSY"]);
             }
-            if (Request["PEX"] != null && Request["PEX"].ToString() != "")
+            if (Request["PEX"] != null && Request["PEX"] != "")
             {
                 PDFUrl = PDFUrl + "&PEX=" + HttpUtility.UrlEncode(Request["PEX"]);
             }
-            if (Request["PEY"] != null && Request["PEY"].ToString() != "")
+            if (Request["PEY"] != null && Request["PEY"] != "")
             {
                 PDFUrl = PDFUrl + "&PEY=" + HttpUtility.UrlEncode(Request["PEY"]);
             }
             if (rx != "1")
             {
-                if (Request["AN"] != null && Request["AN"].ToString() != "")
+                if (Request["AN"] != null && Request["AN"] != "")
                 {
                     PDFUrl = PDFUrl + "&AN=" + HttpUtility.UrlEncode(an);
                 }
             }
-            if (Request["PN"] != null && Request["PN"].ToString() != "")
+            if (Request["PN"] != null && Request["PN"] != "")
             {
                 PDFUrl = PDFUrl + "&PN=" + HttpUtility.UrlEncode(Request["PN"]);
             }
-            if (Request["PS"] != null && Request["PS"].ToString() != "")
+            if (Request["PS"] != null && Request["PS"] != "")
             {
-                if (Request["PSX"] != null && Request["PSX"].ToString() != "")
+                if (Request["PSX"] != null && Request["PSX"] != "")
                 {
                     PDFUrl = PDFUrl + "&PS=" + HttpUtility.UrlEncode(Request["PS"]);
                 }
@@ -736,7 +721,6 @@ namespace TiffServer.Pages
 		{
 			string doc;
 			string an;
-			string xmlFile;
 			
 			if (!Directory.Exists(tiffServer.tempDir))
 			{
@@ -744,21 +728,12 @@ namespace TiffServer.Pages
 			}
 			doc = tiffServer.tempDir+ "/temp.tif";
 			an = tiffServer.tempDir+ "/temp.xml";
-			xmlFile = an;
 
-			int bufferSize = 100000;
-			byte[] outbyte = new byte[bufferSize];
-
-			if (!Directory.Exists(tiffServer.tempDir))
-			{
-				Directory.CreateDirectory(tiffServer.tempDir);
-			}
 			FileStream outFile = new System.IO.FileStream(doc, System.IO.FileMode.Create,System.IO.FileAccess.ReadWrite);
 
 			MemoryStream myStream=SolraTro.SolraTro.GetStream(TIFFFile);
 			int myStreamLength = (int)myStream.Length;
-			Byte[] buffer = new Byte[myStreamLength];
-			buffer = myStream.GetBuffer();
+			Byte[] buffer = myStream.GetBuffer();
 
 			outFile.Write(buffer, 0, myStreamLength);
 
@@ -769,7 +744,7 @@ namespace TiffServer.Pages
 			int step=0;
 			try
 			{
-				mystream = new FileStream(xmlFile, FileMode.Create,
+				mystream = new FileStream(an, FileMode.Create,
 					FileAccess.ReadWrite);
 
 				step = 1;	

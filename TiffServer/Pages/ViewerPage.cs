@@ -285,7 +285,7 @@ namespace TiffServer.Pages
 			String imgFileName="";
 			
 			if(Request["FN"]!=null)
-				imgFileName=ValteVel.ValteVel.docPath(Request["FN"].ToString());
+				imgFileName=ValteVel.ValteVel.docPath(Request["FN"]);
 			bool useVDoc=false;
  			if ((string)HttpContext.Current.Session["ts_net_backend"] == "CUSTOM")
  			{
