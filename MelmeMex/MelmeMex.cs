@@ -146,13 +146,13 @@ public class MelmeMex {
 		return doc;
 	}
 	//is there a redact associated with the file
-	public bool checkRedact(string doc) {
-		if (!File.Exists(doc)) {
+	public bool checkRedact(string an) {
+		if (!File.Exists(an)) {
 
 			return false;
 		}
 
-		XmlTextReader textReader = new XmlTextReader(doc);
+		XmlTextReader textReader = new XmlTextReader(an);
 		textReader.XmlResolver = null;
 		// Read until end of file
 		while (textReader.Read()) {
@@ -193,19 +193,19 @@ public class MelmeMex {
 		g.FillRectangle(solidBrush, X, Y, TX, TY);
 	}
 	// parse the redact annototations and render
-	public void renderRedact(Graphics g, int Height, int Width, int pageNumber, string doc) {
+	public void renderRedact(Graphics g, int Height, int Width, int pageNumber, string an) {
 		// Frames are zero-based but the XML page attribute is one-based, so frame 0 matches
 		// page="1".
 		pageNumber++;
 		Boolean render = false;
 		string coord = "";
 		string[] values;
-		if (!File.Exists(doc)) {
+		if (!File.Exists(an)) {
 
 			return;
 		}
 
-		XmlTextReader textReader = new XmlTextReader(doc);
+		XmlTextReader textReader = new XmlTextReader(an);
 		textReader.XmlResolver = null;
 		// Read until end of file
 		string nodeName;
@@ -222,8 +222,8 @@ public class MelmeMex {
 					//need to make sure this is a match
 					if (nodeName == pageNumber.ToString()) {
 						render = true;
-						// from here doc only builds a trace string; the reader already has the file.
-						doc = doc + "\nPage " + nodeName;
+						// from here an only builds a trace string; the reader already has the file.
+						an = an + "\nPage " + nodeName;
 
 					}
 				}
@@ -236,15 +236,15 @@ public class MelmeMex {
 						textReader.Read();
 						// the check matches any text starting with "red", however short the text.
 						if (textReader.Value.StartsWith("red")) {
-							doc = doc + "\nRedact " + coord;
+							an = an + "\nRedact " + coord;
 							// pdf_params must hold at least four space-separated numbers, x1 y1 x2
 							// y2 as fractions of the page; Convert.ToSingle uses the current
 							// culture's decimal separator.
 							values = coord.Split(' ');
-							doc = doc + "\n" + values[0];
-							doc = doc + "\n" + values[1];
-							doc = doc + "\n" + values[2];
-							doc = doc + "\n" + values[3];
+							an = an + "\n" + values[0];
+							an = an + "\n" + values[1];
+							an = an + "\n" + values[2];
+							an = an + "\n" + values[3];
 							doRedact(g, Height, Width, Convert.ToSingle(values[0]), Convert.ToSingle(values[1]), Convert.ToSingle(values[2]), Convert.ToSingle(values[3]));
 						}
 					}
@@ -256,14 +256,14 @@ public class MelmeMex {
 		textReader.Close();
 	}
 	//is there a redact on the current page
-	public bool hasRedact(int pageNumber, string doc) {
+	public bool hasRedact(int pageNumber, string an) {
 		pageNumber++;
 		string nodeName;
-		if (!File.Exists(doc)) {
+		if (!File.Exists(an)) {
 
 			return false;
 		}
-		XmlTextReader textReader = new XmlTextReader(doc);
+		XmlTextReader textReader = new XmlTextReader(an);
 		textReader.XmlResolver = null;
 		// Read until end of file
 		Boolean render = false;
@@ -278,7 +278,7 @@ public class MelmeMex {
 					//need to make sure this is a match
 					if (nodeName == pageNumber.ToString()) {
 						render = true;
-						doc = doc + "\nPage " + nodeName;
+						an = an + "\nPage " + nodeName;
 
 					}
 				}

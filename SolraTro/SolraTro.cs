@@ -26,15 +26,15 @@ namespace SolraTro {
 		{
 			SampleCrypto objSampleCrypto;	
 			MemoryStream objMemoryStream;
-			Encoding asciiEnc;
+			Encoding windows1252;
 	
 			objSampleCrypto = new SampleCrypto();
 		
 			objMemoryStream = objSampleCrypto.DecryptFile(AnFilePath, "");
 
-			asciiEnc = Encoding.GetEncoding("windows-1252");
+			windows1252 = Encoding.GetEncoding("windows-1252");
 
-			string x = asciiEnc.GetString(objMemoryStream.GetBuffer(), 0, (int) objMemoryStream.Length);
+			string x = windows1252.GetString(objMemoryStream.GetBuffer(), 0, (int) objMemoryStream.Length);
 
 			objMemoryStream.Close();
 
@@ -60,11 +60,11 @@ namespace SolraTro {
 	    SampleCrypto objSampleCrypto = new SampleCrypto();
         FileStream objFileStream;
         StreamWriter objStreamWriter;
-        Encoding ascii = Encoding.GetEncoding("windows-1252");
+        Encoding windows1252 = Encoding.GetEncoding("windows-1252");
         
         objFileStream = new FileStream(FilePath, FileMode.Create, FileAccess.Write);
-        objStreamWriter = new StreamWriter(objFileStream,ascii);
-        Annotations = ascii.GetString(objSampleCrypto.EncryptAnnot(Annotations));
+        objStreamWriter = new StreamWriter(objFileStream,windows1252);
+        Annotations = windows1252.GetString(objSampleCrypto.EncryptAnnot(Annotations));
         objStreamWriter.Write(Annotations);
         objStreamWriter.Close();
         objFileStream.Close();
@@ -166,8 +166,8 @@ namespace SolraTro {
   public class SampleCrypto {
 
     public byte[] EncryptAnnot(string anString) {
-	  Encoding asciiEnc = Encoding.GetEncoding("windows-1252");
-      byte[] b = asciiEnc.GetBytes(anString);
+	  Encoding windows1252 = Encoding.GetEncoding("windows-1252");
+      byte[] b = windows1252.GetBytes(anString);
       Byte key= 0x35;
       for (int i=0;i<b.Length;i++)
         b[i] = (byte) (b[i]-key);

@@ -78,8 +78,8 @@ namespace ValteVel
 			FileInfo fi;
 			string sLine;
 
-			string fileName=System.Reflection.Assembly.GetAssembly(this.GetType()).CodeBase;
-			string appDir=fileName.Substring(fileName.IndexOf("file:///")+7);
+			string appFullPath=System.Reflection.Assembly.GetAssembly(this.GetType()).CodeBase;
+			string appDir=appFullPath.Substring(appFullPath.IndexOf("file:///")+7);
 			appDir=appDir.Substring(0,appDir.IndexOf("/bin/"));
 
 			string sFile=appDir+"/stamps/stamps.txt";
@@ -441,12 +441,12 @@ namespace ValteVel
 		            r,
 		            StringFormat.GenericTypographic);
 		                       
-				Pen blackPen = new Pen(Color.Gray, afsWeight  );
+				Pen grayPen = new Pen(Color.Gray, afsWeight  );
 
 				g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-				g.DrawPath(blackPen,p);
+				g.DrawPath(grayPen,p);
 
-				blackPen.Dispose();
+				grayPen.Dispose();
 				p.Dispose();
                 
 			}

@@ -106,15 +106,15 @@ namespace gdi
 			ImageCodecInfo info;
 			String AnnotationFileName = TIFFFileName.Substring(0,TIFFFileName.LastIndexOf("."))+ "_ann.xml";
 			Response.Write("Anfile="+AnnotationFileName );
-			String[] s2=new String[docCount+1];
-			MemoryStream[] fic2 =new MemoryStream[docCount+1];
+			String[] AnnotationStrings=new String[docCount+1];
+			MemoryStream[] TIFFStreams =new MemoryStream[docCount+1];
 
 			Encoder enc;
 			EncoderParameter p;
 			EncoderParameters epl;
 
 			//Read through file setting up Document Stream
-			System.Drawing.Image p2=null;
+			System.Drawing.Image nextPageBitmap=null;
 			System.Drawing.Image origPageBitmap=null;
 
 			if (((string)Session["ts_net_backend"])=="CUSTOM")
@@ -144,7 +144,7 @@ namespace gdi
 				Response.Write("<BR>DOC=");
 				Response.Write(x);
 
-				fic2[x] =new MemoryStream();
+				TIFFStreams[x] =new MemoryStream();
 
 				Response.Write("<BR>**0");
 				enc = Encoder.SaveFlag;
@@ -157,12 +157,12 @@ namespace gdi
 				if (((string)Session["ts_net_backend"])=="CUSTOM")
 				{
 					origPageBitmap=System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(TIFFFileName));
-					p2=System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(TIFFFileName));
+					nextPageBitmap=System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(TIFFFileName));
 				}
 				else
 				{
 					origPageBitmap=System.Drawing.Image.FromStream(fic);
-					p2=System.Drawing.Image.FromStream(fic);
+					nextPageBitmap=System.Drawing.Image.FromStream(fic);
 				}
 
 				i=0;
@@ -191,12 +191,12 @@ namespace gdi
 					if (rotationsSplit[i+pageOffset]=="2") origPageBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
 					if (rotationsSplit[i+pageOffset]=="3") origPageBitmap.RotateFlip(RotateFlipType.Rotate270FlipNone);
 					Response.Write("<BR>P="+i+","+rotationsSplit[i+pageOffset]);
-					origPageBitmap.Save(fic2[x],info,epl);
+					origPageBitmap.Save(TIFFStreams[x],info,epl);
 				}
 				else
 				{
 					Response.Write("<BR>Z="+i+","  + rotationsSplit[i+pageOffset]);
-					origPageBitmap.Save(fic2[x],info,epl);				
+					origPageBitmap.Save(TIFFStreams[x],info,epl);				
 				}
 
 				epl.Param[0]=new EncoderParameter(Encoder.SaveFlag,(long)EncoderValue.FrameDimensionPage);
@@ -208,22 +208,22 @@ namespace gdi
 					}
 					else 
 					{
-						p2.Dispose();
+						nextPageBitmap.Dispose();
 						if (((string)Session["ts_net_backend"])=="CUSTOM")
 						{
-							p2=System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(TIFFFileName));
+							nextPageBitmap=System.Drawing.Image.FromStream(SolraTro.SolraTro.GetStream(TIFFFileName));
 						}
 						else
 						{
-							p2=System.Drawing.Image.FromStream(fic);
+							nextPageBitmap=System.Drawing.Image.FromStream(fic);
 						}
 
 						Response.Write("<BR>Selecting (IN) "+int.Parse(pagesSplitLocal[i])+" ");
-						p2.SelectActiveFrame(fd,int.Parse(pagesSplitLocal[i])-1);
-						if (rotationsSplit[i+pageOffset]=="1") p2.RotateFlip(RotateFlipType.Rotate90FlipNone);
-						if (rotationsSplit[i+pageOffset]=="2") p2.RotateFlip(RotateFlipType.Rotate180FlipNone);
-						if (rotationsSplit[i+pageOffset]=="3") p2.RotateFlip(RotateFlipType.Rotate270FlipNone);
-						origPageBitmap.SaveAdd(p2,epl);
+						nextPageBitmap.SelectActiveFrame(fd,int.Parse(pagesSplitLocal[i])-1);
+						if (rotationsSplit[i+pageOffset]=="1") nextPageBitmap.RotateFlip(RotateFlipType.Rotate90FlipNone);
+						if (rotationsSplit[i+pageOffset]=="2") nextPageBitmap.RotateFlip(RotateFlipType.Rotate180FlipNone);
+						if (rotationsSplit[i+pageOffset]=="3") nextPageBitmap.RotateFlip(RotateFlipType.Rotate270FlipNone);
+						origPageBitmap.SaveAdd(nextPageBitmap,epl);
 					}
 				}
 			
@@ -233,20 +233,20 @@ namespace gdi
 				origPageBitmap.SaveAdd(epl);
 
 				origPageBitmap.Dispose();
-				p2.Dispose();
+				nextPageBitmap.Dispose();
 				fic.Close();
-				s2[x]=SplitAnnotations(AnnotationFileName , MDPages[x] );
+				AnnotationStrings[x]=SplitAnnotations(AnnotationFileName , MDPages[x] );
 				pageOffset+=i;
 				GC.Collect();
 			}
 			if ((string)Session["edit_arch_folder"]!="") doArchive(TIFFFileName,AnnotationFileName);
 			if (((string)Session["ts_net_backend"])=="CUSTOM")
 			{
-				SolraTro.SolraTro.SaveEditedImages(TIFFFileName,fic2,AnnotationFileName,s2);
+				SolraTro.SolraTro.SaveEditedImages(TIFFFileName,TIFFStreams,AnnotationFileName,AnnotationStrings);
 			}
 			else
 			{
-				SaveEditedImages(TIFFFileName,fic2,AnnotationFileName,s2);
+				SaveEditedImages(TIFFFileName,TIFFStreams,AnnotationFileName,AnnotationStrings);
 			}
 
 			if (((string)Session["lock_editdoc"])=="true" && ((string)Session["ts_net_backend"])=="CUSTOM")

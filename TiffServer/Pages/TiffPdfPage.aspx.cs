@@ -140,14 +140,14 @@ namespace TiffServer.Pages
             g.FillRectangle(Paintbrush, x, y, width, height);
             Paintbrush.Dispose();
         }
-        public bool checkRedact(string doc)
+        public bool checkRedact(string an)
         {
-            if (!File.Exists(doc))
+            if (!File.Exists(an))
             {
                 return (false);
             }
             string jso;
-            XmlTextReader xmlreader = new XmlTextReader(doc);
+            XmlTextReader xmlreader = new XmlTextReader(an);
             xmlreader.XmlResolver = null;
 
             while (xmlreader.Read())
@@ -170,17 +170,17 @@ namespace TiffServer.Pages
             xmlreader.Close();
             return(false);
         }
-         public void renderRedact(Graphics g, int Height, int Width, int pageNumber, string doc)
+         public void renderRedact(Graphics g, int Height, int Width, int pageNumber, string an)
         {
             pageNumber++;
             string pdf_params="";
-            if (!File.Exists(doc))
+            if (!File.Exists(an))
             {
                 return;
             }
            
             string jso;
-            XmlTextReader xmlreader = new XmlTextReader(doc);
+            XmlTextReader xmlreader = new XmlTextReader(an);
             xmlreader.XmlResolver = null;
             string attr;
             Boolean bFound = false;
@@ -196,7 +196,7 @@ namespace TiffServer.Pages
                         if (attr == pageNumber.ToString())
                         {
                             bFound = true;
-                            doc = doc +"\nPage "+attr;
+                            an = an +"\nPage "+attr;
                         }
                     }
                     else
@@ -213,12 +213,12 @@ namespace TiffServer.Pages
                             jso = xmlreader.Value;
                             if (jso.StartsWith("red"))
                             {
-                                doc=doc + "\nRedact "+pdf_params;
+                                an=an + "\nRedact "+pdf_params;
                                 string[] values = pdf_params.Split(' ');
-                                doc = doc + "\n" + values[0];
-                                doc = doc + "\n" + values[1];
-                                doc = doc + "\n" + values[2];
-                                doc = doc + "\n" + values[3];
+                                an = an + "\n" + values[0];
+                                an = an + "\n" + values[1];
+                                an = an + "\n" + values[2];
+                                an = an + "\n" + values[3];
 
                                 doRedact(g, Height, Width, Convert.ToSingle(values[0]), Convert.ToSingle(values[1]),
                                                  Convert.ToSingle(values[2]), Convert.ToSingle(values[3]));

@@ -313,8 +313,8 @@ namespace TiffServer.Pages
 				DirectoryInfo di=new DirectoryInfo(imgFileName);
 				FileInfo[] fileNames=di.GetFiles();
 				Array.Sort(fileNames,delegate(FileInfo x,FileInfo y){return String.CompareOrdinal(x.Name,y.Name);});
-				FileInfo[] fileNames1=di.GetFiles("*.xml");
-				FileInfo[] fileNames2=di.GetFiles("*.txt");
+				FileInfo[] xmlFiles=di.GetFiles("*.xml");
+				FileInfo[] txtFiles=di.GetFiles("*.txt");
 				try
 				{
 					fileNo=int.Parse(Request["PN"])-1;
@@ -325,7 +325,7 @@ namespace TiffServer.Pages
  				if(Request["PC"]=="Y")
  				{
 					Response.ContentType="text/html";
-					HttpContext.Current.Response.Write("afPageCount="+(fileNames.Length-fileNames1.Length-fileNames2.Length)+";isJPEGTIFF=0;");
+					HttpContext.Current.Response.Write("afPageCount="+(fileNames.Length-xmlFiles.Length-txtFiles.Length)+";isJPEGTIFF=0;");
 					if(fileNames.Length>0 && isNonTIFFImage(fileNames[0].FullName))
 						HttpContext.Current.Response.Write("isPNG=1;");
 					Response.End();
