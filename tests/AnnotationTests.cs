@@ -1,6 +1,6 @@
 using Xunit;
 
-// Jobs 8, 9, 10 and 14: tsspan.aspx and WebForm1.aspx.
+// tsspan.aspx: the annotation form, loading and saving annotations; WebForm1.aspx: capturing a zone.
 [Collection("web root")]
 public class AnnotationTests
 {

@@ -1,6 +1,6 @@
 using Xunit;
 
-// Jobs 1, 2, 5, 9 and 10 with ts_net_backend CUSTOM: documents and annotations kept by SolraTro.
+// ts_net_backend CUSTOM: documents and annotations kept by SolraTro, viewed, decoded and saved.
 public class CustomStoreTests : IDisposable
 {
 	readonly Server server = new Server(("ts_net_backend", "CUSTOM"), ("ts_secure_redaction", "true"));

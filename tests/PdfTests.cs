@@ -1,6 +1,6 @@
 using Xunit;
 
-// Jobs 15, 16, 17 and 19: TiffPdfPage.aspx, ending at tiffpilot.exe.
+// TiffPdfPage.aspx, ending at tiffpilot.exe: PDFs of TIFFs, virtual documents, JPEGs and the CUSTOM store.
 [Collection("web root")]
 public class PdfTests
 {

@@ -9,7 +9,7 @@ public class SqlServerApp : Server
 		+ ";User ID=ts;Password=ts;Encrypt=false;Max Pool Size=1;Connect Timeout=5")) { }
 }
 
-// Jobs 4, 11 and 18: documents and annotations held in SQL Server.
+// Documents and annotations held in SQL Server: viewed, made into PDFs, loaded and saved.
 public class SqlTests : IClassFixture<SqlServerApp>
 {
 	readonly Server server;

@@ -1,6 +1,6 @@
 using Xunit;
 
-// Jobs 1, 2, 3, 6 and 7: ViewerPage.aspx.
+// ViewerPage.aspx: pages, page counts and sizes, virtual documents, the licence report and log, the ALL back end.
 [Collection("web root")]
 public class ViewerTests
 {
